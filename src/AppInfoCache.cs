@@ -80,7 +80,7 @@ namespace GaldaLin.TouchApp.Viewer
 				return false;
 			}
 			cancelToken.ThrowIfCancellationRequested ();
-			var nextCheck = PersistentLayer.Instance.GetDateTime ("next_appinfo_check");
+			var nextCheck = PersistentLayer.Instance.GetDateTime ("next_appinfo_check", DateTime.MinValue);
 			if (nextCheck > DateTime.UtcNow ) {
 				return false;
 			}

@@ -2,6 +2,7 @@ using System;
 
 using Android.App;
 using Android.Content.PM;
+using Android.OS;
 using Android.Views;
 using Android.Webkit;
 using Android.Graphics.Drawables;

@@ -7,6 +7,7 @@ using Android.Util;
 using Android.Views;
 using Android.Widget;
 using GaldaLin.TouchApp.Viewer.Android.Activities;
+using GaldaLin.TouchApp.Viewer.Common.Helpers;
 using Android.Animation;
 
 namespace GaldaLin.TouchApp.Viewer.Android

@@ -7,6 +7,7 @@ using Android.Support.V4.App;
 using Android.Views;
 using Android.Widget;
 using GaldaLin.TouchApp.Viewer.Common.Helpers;
+using Fragment = Android.Support.V4.App.Fragment;
 
 namespace GaldaLin.TouchApp.Viewer.Android
 {
@@ -36,7 +37,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 		{
 			
 			
-			adapter = new FavoriteAdapter(ctx, auto: false);
+			adapter = new FavoriteAdapter(ctx, isSharedApp: false);
 			mainIntent = new Intent (ctx, typeof(MainActivity));
 			favIntent = new Intent(ctx, typeof(FavoriteDetailsActivity));
 
@@ -88,9 +89,9 @@ namespace GaldaLin.TouchApp.Viewer.Android
 		      var info =(AdapterView.AdapterContextMenuInfo) menuInfo;
 
 			  var targetView = (RelativeLayout)info.TargetView;
-			  // The URL text is captured when the menu opens, because OnContextItemSelected reads
-			  // it back from _txtView.
-			  _txtView = v.FindViewById<TextView>(Resource.Id.appScreenListItem_txtAppUrl);
+			  // The URL text of the pressed row is captured when the menu opens, because
+			  // OnContextItemSelected reads it back from _txtView.
+			  _txtView = targetView.FindViewById<TextView>(Resource.Id.DestinationTextView);
 
 		      menu.SetHeaderTitle("Favorites Menu");
 		      menu.Add(0, EDIT_FAVORITE, 0, "Edit");

@@ -8,6 +8,7 @@ using Android.Views;
 using Android.Widget;
 using GaldaLin.TouchApp.Viewer.Common.Helpers;
 using System.Threading.Tasks;
+using Fragment = Android.Support.V4.App.Fragment;
 
 namespace GaldaLin.TouchApp.Viewer.Android
 {
@@ -43,7 +44,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 		    lstView = view.FindViewById<ListView>(Resource.Id.appScreenListView);
 		    txtNoMessage =  view.FindViewById<TextView>(Resource.Id.txtNoMessage);
 
-			adapter = new FavoriteAdapter (_ctx, auto: true);
+			adapter = new FavoriteAdapter (_ctx, isSharedApp: true);
 			lstView.Adapter = adapter;
 			lstView.ItemClick += OnItemClick;
 

@@ -7,6 +7,7 @@ using Android.Graphics;
 using Android.Views;
 using Android.Widget;
 using GaldaLin.TouchApp.Viewer.Android.Activities;
+using Bitmap = Android.Graphics.Bitmap;
 
 namespace GaldaLin.TouchApp.Viewer.Android.Adapters
 {
