@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>The app started by the launcher in its own process, on a fresh data dir, driven by typed lines.</summary>
+	public sealed class Device : IDisposable
+	{
+		public static readonly string Root = FindRoot ();
+		readonly Process _p;
+		readonly List<string> _out = new List<string> ();
+		readonly HashSet<int> _used = new HashSet<int> ();
+		public string DataDir { get; }
+
+		static string FindRoot ()
+		{
+			var d = AppDomain.CurrentDomain.BaseDirectory;
+			while (!File.Exists (Path.Combine (d, "Viewer.sln"))) d = Path.GetDirectoryName (d.TrimEnd ('/'));
+			return d;
+		}
+
+		static string Bin (string project, string exe) => Directory.GetFiles (Path.Combine (Root, "stubs", project, "bin"), exe, SearchOption.AllDirectories).First ();
+
+		/// <summary>Starts the server replacement on the port unless something already answers there.</summary>
+		public static void EnsureServer (int port = 18090, string data = null)
+		{
+			lock (typeof (Device)) {
+				try { new TcpClient ("127.0.0.1", port).Close (); return; } catch (SocketException) { }
+				var p = Process.Start (new ProcessStartInfo ("mono", $"\"{Bin ("server", "Server.exe")}\" {port} {data}") { UseShellExecute = false, RedirectStandardOutput = true });
+				AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { p.Kill (); } catch { } };
+				p.StandardOutput.ReadLine ();
+				new Thread (() => { while (p.StandardOutput.ReadLine () != null) { } }) { IsBackground = true }.Start ();
+			}
+		}
+
+		/// <summary>Asset files given here replace the app's bundled ones (appinfo.xml, buildinfo.xml).</summary>
+		public Device (Dictionary<string, string> assets = null, string dataDir = null)
+		{
+			EnsureServer ();
+			DataDir = dataDir ?? Path.Combine (Path.GetTempPath (), "viewer-" + Guid.NewGuid ().ToString ("N"));
+			var psi = new ProcessStartInfo ("mono", "\"" + Bin ("launcher", "Launcher.exe") + "\"") {
+				UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+			};
+			psi.EnvironmentVariables ["VIEWER_DATA"] = DataDir;
+			if (assets != null) {
+				var dir = Path.Combine (DataDir + "-assets");
+				Directory.CreateDirectory (dir);
+				foreach (var a in assets) File.WriteAllText (Path.Combine (dir, a.Key), a.Value);
+				psi.EnvironmentVariables ["VIEWER_ASSETS"] = dir;
+			}
+			_p = Process.Start (psi);
+			_p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_out) { _out.Add (e.Data); Monitor.PulseAll (_out); } };
+			_p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_out) _out.Add ("stderr: " + e.Data); };
+			_p.BeginOutputReadLine ();
+			_p.BeginErrorReadLine ();
+		}
+
+		/// <summary>A changed copy of a bundled asset.</summary>
+		public static string Asset (string name, params (string, string) [] changes) =>
+			changes.Aggregate (File.ReadAllText (Path.Combine (Root, "src", "Assets", name)), (s, c) => Regex.Replace (s, "<" + c.Item1 + ">.*?</" + c.Item1 + ">", "<" + c.Item1 + ">" + c.Item2 + "</" + c.Item1 + ">"));
+
+		public void Type (string line) => _p.StandardInput.WriteLine (line);
+
+		/// <summary>Waits for an output line matching the pattern, one not matched before, and returns it.</summary>
+		public string WaitFor (string pattern, int seconds = 20, int from = 0)
+		{
+			var re = new Regex (pattern);
+			var end = DateTime.UtcNow.AddSeconds (seconds);
+			lock (_out) {
+				while (true) {
+					for (int i = from; i < _out.Count; i++)
+						if (!_used.Contains (i) && re.IsMatch (_out [i])) { _used.Add (i); return _out [i]; }
+					var left = end - DateTime.UtcNow;
+					if (left <= TimeSpan.Zero) throw new Xunit.Sdk.XunitException ("No line matching " + pattern + " in:\n" + string.Join ("\n", _out));
+					Monitor.Wait (_out, left);
+				}
+			}
+		}
+
+		/// <summary>True when a line matching the pattern appeared anywhere in the output so far.</summary>
+		public bool Saw (string pattern) { lock (_out) return _out.Any (l => Regex.IsMatch (l, pattern)); }
+
+		/// <summary>The screen print, once it shows what the pattern asks for.</summary>
+		public string Screen (string pattern = "", int seconds = 20)
+		{
+			var end = DateTime.UtcNow.AddSeconds (seconds);
+			while (true) {
+				int start;
+				lock (_out) start = _out.Count;
+				Type ("screen");
+				WaitFor ("^== ", 20, start);
+				Thread.Sleep (100);
+				string screen;
+				lock (_out) screen = string.Join ("\n", _out.Skip (start).SkipWhile (l => !l.StartsWith ("== ")).TakeWhile ((l, i) => i == 0 || l.StartsWith ("  ")));
+				if (Regex.IsMatch (screen, pattern, RegexOptions.Multiline)) return screen;
+				if (DateTime.UtcNow > end) throw new Xunit.Sdk.XunitException ("Screen never matched " + pattern + ":\n" + screen);
+				Thread.Sleep (300);
+			}
+		}
+
+		/// <summary>Starts the app and waits until MainActivity has loaded its first page.</summary>
+		public static Device Started (Dictionary<string, string> assets = null)
+		{
+			var d = new Device (assets);
+			d.WaitFor ("MainActivity: PageLoaded");
+			return d;
+		}
+
+		public void Dispose ()
+		{
+			try {
+				Type ("quit");
+				if (!_p.WaitForExit (5000)) _p.Kill ();
+			} catch (InvalidOperationException) { }
+			lock (_out) Assert.DoesNotContain (_out, l => l.Contains ("FATAL EXCEPTION"));
+		}
+	}
+}
