@@ -156,8 +156,11 @@ namespace AndroidHost
 			if (v is ListView list) {
 				sb.AppendLine (indent + "#" + id + " ListView " + (list.Enabled ? "" : "(disabled)"));
 				int row = 0;
-				foreach (var r in list.Children)
-					sb.AppendLine (indent + "  [" + row++ + "] " + string.Join (" | ", Shown (r).Select (x => x.Describe ()).Where (x => !string.IsNullOrEmpty (x))));
+				foreach (var r in list.Children) {
+					if (r.Visibility == ViewStates.Visible)
+						sb.AppendLine (indent + "  [" + row + "] " + string.Join (" | ", Shown (r).Select (x => x.Describe ()).Where (x => !string.IsNullOrEmpty (x))));
+					row++;
+				}
 				return;
 			}
 			if (id != null || !string.IsNullOrEmpty (text)) {

@@ -77,6 +77,8 @@ namespace AndroidHost
 		{
 			App = app; AppDir = appDir; DataDir = dataDir; AssetsOverlay = assetsOverlay;
 			Directory.CreateDirectory (dataDir);
+			// The device's HTTP stack has no two-connections-a-host limit.
+			System.Net.ServicePointManager.DefaultConnectionLimit = 64;
 			Context = new Application ();
 			Application.Context = Context;
 		}

@@ -91,7 +91,7 @@ namespace Android.Views
 		}
 
 		/// <summary>What a screen print shows for this view; null shows nothing but its children.</summary>
-		public virtual string Describe () => null;
+		public virtual string Describe () => Background == 0 ? null : "<" + Host.ResName ("Drawable", Background) + ">";
 	}
 
 	public class ViewGroup : View

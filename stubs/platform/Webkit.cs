@@ -101,7 +101,7 @@ namespace Android.Webkit
 	/// </summary>
 	public class WebView : ViewGroup
 	{
-		const string TAG = "WebView";
+		const string TAG = "WebView", Ssl = "ssl";
 		readonly List<string> _history = new List<string> ();
 		int _index = -1;
 		WebViewClient _client;
@@ -160,7 +160,10 @@ namespace Android.Webkit
 			_chrome?.OnProgressChanged (this, 10);
 			Task.Run (() => Fetch (client, url)).ContinueWith (t => MainLooper.Post (() => {
 				var (body, error) = t.Result;
-				if (error != null) {
+				if (error == Ssl) {
+					Title = null;
+					client?.OnReceivedSslError (this, new SslErrorHandler (), new Net.Http.SslError (url));
+				} else if (error != null) {
 					Title = null;
 					client?.OnReceivedError (this, ClientError.HostLookup, error, url);
 				} else {
@@ -191,7 +194,10 @@ namespace Android.Webkit
 					using (var resp = (HttpWebResponse)req.GetResponse ())
 					using (var r = new StreamReader (resp.GetResponseStream ())) body = r.ReadToEnd ();
 				} catch (WebException e) when (e.Response is HttpWebResponse hr) {
+					using (hr)
 					using (var r = new StreamReader (hr.GetResponseStream ())) body = r.ReadToEnd ();
+				} catch (WebException e) when (e.Status == WebExceptionStatus.SecureChannelFailure || e.Status == WebExceptionStatus.TrustFailure) {
+					return (null, Ssl);
 				} catch (Exception e) {
 					return (null, e.Message);
 				}

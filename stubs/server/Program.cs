@@ -1,7 +1,7 @@
 // Replacement of the app's back end, which can't be had: the REST API v2 (tenants, app info, push logs),
 // the app info SOAP web service, and the static pages, icons and splash images the data name. Every
-// answer is computed from the request and the data files, read again on each request; "{base}" in
-// them stands for this server's own address.
+// answer is computed from the request and the data files, read again on each request; "{base}" ("{sbase}") in
+// them stands for this server's own address (over https).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -33,7 +33,7 @@ static class Program
 		}
 	}
 
-	static string Read (string file) => File.ReadAllText (Path.Combine (_data, file)).Replace ("{base}", _base);
+	static string Read (string file) => File.ReadAllText (Path.Combine (_data, file)).Replace ("{base}", _base).Replace ("{sbase}", _base.Replace ("http:", "https:"));
 	static IEnumerable<XElement> Apps => XDocument.Parse (Read ("apps.xml")).Root.Elements ("App");
 	static JArray Tenants (int appId) => new JArray (((JArray)JToken.Parse (Read ("tenants.json"))).Where (t => (int)t ["AppId"] == appId));
 
