@@ -105,6 +105,12 @@ namespace Tests
 			}
 		}
 
+		/// <summary>The bundled settings moved to the single-tenant Clinic app (no cache, no analytics), with more changes.</summary>
+		public static Dictionary<string, string> Clinic (params (string, string) [] more) => new Dictionary<string, string> {
+			["appinfo.xml"] = Asset ("appinfo.xml", new [] { ("AppId", "2"), ("MemberId", "200"), ("AppType", "0"), ("IsMultiTenant", "false"),
+				("CacheEnabledAndroid", "false"), ("EnableGATrackingIDAndroid", "false"), ("WebUrl", "http://127.0.0.1:18090/www/app2/index.html"),
+				("FooterBaseUri", "http://127.0.0.1:18090/www/app2/footer.html") }.Concat (more).ToArray ()) };
+
 		/// <summary>Starts the app and waits until MainActivity has loaded its first page.</summary>
 		public static Device Started (Dictionary<string, string> assets = null)
 		{
