@@ -341,10 +341,10 @@ namespace GaldaLin.TouchApp.Viewer.Android
             RemoveCancelSource();
             await GetSplash(tenant);
 
-            TenantSettings type = AppCore.TenantDB.FindSettings(tenantId);
             // All tenants are unsubscribed first and the chosen one is re-enabled. After that,
             // NotifyList passed to push registration reflects only the chosen tenant.
             AppCore.TenantDB.UnsubscribeAllTenants();
+            TenantSettings type = AppCore.TenantDB.FindSettings(tenantId);
             if (type != null && (type.Notify == false))
             {
                 type.Notify = true;
@@ -442,6 +442,10 @@ namespace GaldaLin.TouchApp.Viewer.Android
             pageNumber = 0;
             searchText.Visibility = ViewStates.Invisible;
             searching = false;
+            // The footer was taken away once the last page had loaded; paging starts over, so it
+            // comes back.
+            lstTenantList.RemoveFooterView(loadMore);
+            lstTenantList.AddFooterView(loadMore);
             adapter.ClearAllTenants();
             adapter.addMaster();
             loadMoreTenants();

@@ -77,7 +77,11 @@ static class Program
 			status = 500;
 			body = "{\"Message\":" + JsonConvert.ToString (e.Message) + "}";
 		}
-		Console.WriteLine ("{0} {1} {2}", req.HttpMethod, req.RawUrl, status);
+		try {
+			Console.WriteLine ("{0} {1} {2}", req.HttpMethod, req.RawUrl, status);
+		} catch (IOException) {
+			// Whoever read the log is gone; the requests still get their answers.
+		}
 		bytes = bytes ?? Encoding.UTF8.GetBytes (body);
 		ctx.Response.StatusCode = status;
 		ctx.Response.ContentType = type;
