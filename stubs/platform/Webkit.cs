@@ -162,10 +162,10 @@ namespace Android.Webkit
 				var (body, error) = t.Result;
 				if (error == Ssl) {
 					Title = null;
-					client?.OnReceivedSslError (this, new SslErrorHandler (), new Net.Http.SslError (url));
+					_client?.OnReceivedSslError (this, new SslErrorHandler (), new Net.Http.SslError (url));
 				} else if (error != null) {
 					Title = null;
-					client?.OnReceivedError (this, ClientError.HostLookup, error, url);
+					_client?.OnReceivedError (this, ClientError.HostLookup, error, url);
 				} else {
 					Page = body;
 					OriginalUrl = OriginalUrl ?? url;
@@ -173,7 +173,7 @@ namespace Android.Webkit
 					Title = m.Success ? WebUtility.HtmlDecode (m.Groups [1].Value.Trim ()) : url;
 				}
 				_chrome?.OnProgressChanged (this, 100);
-				client?.OnPageFinished (this, url);
+				_client?.OnPageFinished (this, url);
 				if (error == null && Settings.JavaScriptEnabled && body.Contains ("navigator.geolocation"))
 					_chrome?.OnGeolocationPermissionsShowPrompt (new Uri (url).GetLeftPart (UriPartial.Authority) + "/", new GeoCallback ());
 			}));
