@@ -14,6 +14,7 @@ namespace Tests
 	public sealed class Device : IDisposable
 	{
 		public static readonly string Root = FindRoot ();
+		static readonly List<Process> Servers = new List<Process> ();
 		readonly Process _p;
 		readonly List<string> _out = new List<string> ();
 		readonly HashSet<int> _used = new HashSet<int> ();
@@ -33,8 +34,9 @@ namespace Tests
 		{
 			lock (typeof (Device)) {
 				try { new TcpClient ("127.0.0.1", port).Close (); return; } catch (SocketException) { }
-				var p = Process.Start (new ProcessStartInfo ("mono", $"\"{Bin ("server", "Server.exe")}\" {port} {data}") { UseShellExecute = false, RedirectStandardOutput = true });
-				AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { p.Kill (); } catch { } };
+				var p = Process.Start (new ProcessStartInfo ("mono", $"\"{Bin ("server", "Server.exe")}\" {port} \"{data ?? Path.Combine (Root, "stubs", "server", "data")}\" --until-stdin-closes") {
+					UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true });
+				Servers.Add (p);
 				p.StandardOutput.ReadLine ();
 				new Thread (() => { while (p.StandardOutput.ReadLine () != null) { } }) { IsBackground = true }.Start ();
 			}

@@ -23,6 +23,8 @@ static class Program
 		var port = args.Length > 0 ? int.Parse (args [0]) : 18090;
 		_data = args.Length > 1 ? args [1] : Path.Combine (AppDomain.CurrentDomain.BaseDirectory, "data");
 		_base = "http://127.0.0.1:" + port;
+		if (args.Length > 2 && args [2] == "--until-stdin-closes")
+			new System.Threading.Thread (() => { Console.In.ReadToEnd (); Environment.Exit (0); }) { IsBackground = true }.Start ();
 		var listener = new HttpListener ();
 		listener.Prefixes.Add (_base + "/");
 		listener.Start ();
