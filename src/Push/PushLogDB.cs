@@ -53,14 +53,17 @@ namespace GaldaLin.TouchApp.Viewer
 				return;
 			}
 			var cutoff = now.AddDays (-days);
-			_db.RunInTransaction (() => {
-				foreach (var log in logs.Where (l => l.DateSent >= cutoff)) {
-					if (_db.Find<Logs> (log.Id) == null) {
-						_db.Insert (log);
+			// A push message can refresh while a screen does; one transaction at a time.
+			lock (_db) {
+				_db.RunInTransaction (() => {
+					foreach (var log in logs.Where (l => l.DateSent >= cutoff)) {
+						if (_db.Find<Logs> (log.Id) == null) {
+							_db.Insert (log);
+						}
 					}
-				}
-				_db.Table<Logs> ().Delete (l => l.DateSent < cutoff);
-			});
+					_db.Table<Logs> ().Delete (l => l.DateSent < cutoff);
+				});
+			}
 		}
 
 		public void ResetRefreshTimeout ()
