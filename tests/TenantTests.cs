@@ -24,6 +24,7 @@ namespace Tests
 				Assert.DoesNotContain ("Staff Annex", screen);
 				d.Type ("row listTenants 11");
 				d.WaitFor ("Toast: Invalid link, please contact support");
+				d.WaitFor ("Analytics: UA-1000-1 .*&t=exception &exd=Tenant:Old Town Campus \\(111\\) has invalid url:not a web address &exf=0");
 
 				d.Type ("submit zzz");
 				Assert.Contains ("#searchText TextView \"No records found matching zzz\"", d.Screen ("No records"));
