@@ -94,3 +94,24 @@ namespace Tests
 		static string [] Names (System.Collections.Generic.IEnumerable<Favorite> f) => System.Linq.Enumerable.ToArray (System.Linq.Enumerable.OrderBy (System.Linq.Enumerable.Select (f, x => x.Name), n => n));
 	}
 }
+
+namespace Tests
+{
+	public class CacheTests
+	{
+		[Fact]
+		public async Task CacheKeepsPagesAndDropsThemWhenTheServerSaysTheyAreGone ()
+		{
+			InProcess.Init ();
+			var port = Device.PrivateServer (out var data);
+			var page = new Uri ($"http://127.0.0.1:{port}/www/app1/page2.html");
+			await new CacheEntryRequest (page, false).DoRequestAsync ();
+			var entry = Cache.Instance.Get (page);
+			Assert.Equal ("text/html", entry.ContentType);
+			Assert.Contains ("<title>Campus Events</title>", System.Text.Encoding.UTF8.GetString (entry.Body));
+			File.Delete (Path.Combine (data, "www", "app1", "page2.html"));
+			await new CacheEntryRequest (page, true).DoRequestAsync ();
+			Assert.Null (Cache.Instance.Get (page));
+		}
+	}
+}

@@ -42,6 +42,24 @@ namespace Tests
 			}
 		}
 
+		/// <summary>A server replacement of its own, on a free port, over a copy of the data that a test may change.</summary>
+		public static int PrivateServer (out string data)
+		{
+			var source = Path.Combine (Root, "stubs", "server", "data");
+			data = Path.Combine (Path.GetTempPath (), "server-" + Guid.NewGuid ().ToString ("N"));
+			foreach (var f in Directory.GetFiles (source, "*", SearchOption.AllDirectories)) {
+				var to = data + f.Substring (source.Length);
+				Directory.CreateDirectory (Path.GetDirectoryName (to));
+				File.Copy (f, to);
+			}
+			var free = new TcpListener (System.Net.IPAddress.Loopback, 0);
+			free.Start ();
+			var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop ();
+			EnsureServer (port, data);
+			return port;
+		}
+
 		/// <summary>Asset files given here replace the app's bundled ones (appinfo.xml, buildinfo.xml).</summary>
 		public Device (Dictionary<string, string> assets = null, string dataDir = null)
 		{

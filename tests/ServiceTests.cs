@@ -32,17 +32,7 @@ namespace Tests
 		[Fact]
 		public void DeactivatedAppShowsTheDisabledPageUntilActiveAgain ()
 		{
-			var serverData = Path.Combine (Path.GetTempPath (), "server-" + Guid.NewGuid ().ToString ("N"));
-			foreach (var f in Directory.GetFiles (Path.Combine (Device.Root, "stubs", "server", "data"), "*", SearchOption.AllDirectories)) {
-				var to = serverData + f.Substring (Path.Combine (Device.Root, "stubs", "server", "data").Length);
-				Directory.CreateDirectory (Path.GetDirectoryName (to));
-				File.Copy (f, to);
-			}
-			var free = new System.Net.Sockets.TcpListener (System.Net.IPAddress.Loopback, 0);
-			free.Start ();
-			var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-			free.Stop ();
-			Device.EnsureServer (port, serverData);
+			var port = Device.PrivateServer (out var serverData);
 			var assets = new Dictionary<string, string> {
 				["appinfo.xml"] = Device.Asset ("appinfo.xml", ("AppId", "3"), ("MemberId", "300")),
 				["buildinfo.xml"] = Device.Asset ("buildinfo.xml", ("APIv2Url", $"http://127.0.0.1:{port}/"), ("WebServiceAddress", $"http://127.0.0.1:{port}/Data.asmx")),
