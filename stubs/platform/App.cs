@@ -18,7 +18,7 @@ namespace Android.App
 	public enum FragmentTransit { None = 0, FragmentOpen = 4097, FragmentClose = 8194 }
 	public enum DownloadVisibility { VisibleNotifyCompleted = 1 }
 	[Flags]
-	public enum PendingIntentFlags { UpdateCurrent = 134217728, OneShot = 1073741824 }
+	public enum PendingIntentFlags { UpdateCurrent = 134217728 }
 
 	[AttributeUsage (AttributeTargets.Class)]
 	public class ActivityAttribute : Attribute
@@ -32,7 +32,7 @@ namespace Android.App
 	}
 
 	[AttributeUsage (AttributeTargets.Class)]
-	public class BroadcastReceiverAttribute : Attribute { public string Permission; public bool Enabled, Exported; }
+	public class BroadcastReceiverAttribute : Attribute { public string Permission; }
 
 	[AttributeUsage (AttributeTargets.Class)]
 	public class ServiceAttribute : Attribute { }
@@ -78,7 +78,6 @@ namespace Android.App
 		public void Finish () => ActivityManager.Finish (this);
 		public void SetResult (Result resultCode) { ResultCode = resultCode; ResultData = null; }
 		public void SetResult (Result resultCode, Intent data) { ResultCode = resultCode; ResultData = data; }
-		public void InvalidateOptionsMenu () { }
 		public void RegisterForContextMenu (View view) => view.ContextMenuOwner = this;
 
 		protected internal virtual void OnCreate (Bundle savedInstanceState) { }
@@ -243,16 +242,12 @@ namespace Android.App
 
 	public abstract class Service : ContextWrapper { }
 
-	public abstract class IntentService : Service
-	{
-		protected IntentService (string name = null) { }
-		protected internal abstract void OnHandleIntent (Intent intent);
-	}
+	public abstract class IntentService : Service { }
 }
 
 namespace Android.OS
 {
-	public enum BuildVersionCodes { JellyBeanMr1 = 17, Kitkat = 19, Lollipop = 21, M = 23 }
+	public enum BuildVersionCodes { JellyBeanMr1 = 17, Kitkat = 19, M = 23 }
 
 	public static class Build
 	{

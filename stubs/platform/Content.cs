@@ -13,7 +13,7 @@ namespace Android.Content
 	public enum FileCreationMode { Private = 0 }
 
 	[Flags]
-	public enum ActivityFlags { NoUserAction = 0x40000, ClearTop = 0x4000000, ClearTask = 0x8000, NewTask = 0x10000000 }
+	public enum ActivityFlags { NoUserAction = 0x40000, ClearTop = 0x4000000, ClearTask = 0x8000 }
 
 	public class ActivityNotFoundException : Java.Lang.Throwable
 	{
@@ -95,7 +95,6 @@ namespace Android.Content
 		long GetLong (string key, long defValue);
 		bool GetBoolean (string key, bool defValue);
 		string GetString (string key, string defValue);
-		ICollection<string> GetStringSet (string key, ICollection<string> defValues);
 		ISharedPreferencesEditor Edit ();
 	}
 
@@ -131,7 +130,6 @@ namespace Android.Content
 		public long GetLong (string key, long defValue) => Get (key, defValue);
 		public bool GetBoolean (string key, bool defValue) => Get (key, defValue);
 		public string GetString (string key, string defValue) => Get (key, defValue);
-		public ICollection<string> GetStringSet (string key, ICollection<string> defValues) => Get<List<string>> (key, null) ?? defValues;
 		public ISharedPreferencesEditor Edit () => new Editor (this);
 
 		static XElement Save (string key, object v) => v is List<string> set
@@ -171,7 +169,6 @@ namespace Android.Content
 		public const string ActionBootCompleted = "android.intent.action.BOOT_COMPLETED";
 		public const string CategoryOpenable = "android.intent.category.OPENABLE";
 		public const string ExtraText = "android.intent.extra.TEXT";
-		public const string ExtraIntent = "android.intent.extra.INTENT";
 		public const string ExtraTitle = "android.intent.extra.TITLE";
 
 		public Intent () { }
@@ -193,11 +190,9 @@ namespace Android.Content
 		public Intent PutExtra (string name, string value) { E.PutString (name, value); return this; }
 		public Intent PutExtra (string name, int value) { E.Put (name, value); return this; }
 		public Intent PutExtra (string name, bool value) { E.Put (name, value); return this; }
-		public Intent PutExtras (Bundle extras) { foreach (var k in extras.KeySet ()) E.Put (k, extras.Get (k)); return this; }
 		public int GetIntExtra (string name, int defaultValue) => _extras?.Get (name) is int i ? i : defaultValue;
 		public string GetStringExtra (string name) => _extras?.GetString (name);
 		public Intent AddFlags (ActivityFlags flags) { Flags |= flags; return this; }
-		public Intent SetFlags (ActivityFlags flags) { Flags = flags; return this; }
 		public Intent AddCategory (string category) { Categories.Add (category); return this; }
 		public Intent SetType (string type) { Type = type; return this; }
 
@@ -224,9 +219,9 @@ namespace Android.Content.PM
 {
 	[Flags]
 	public enum ConfigChanges { Orientation = 0x80, KeyboardHidden = 0x20, ScreenSize = 0x400 }
-	public enum LaunchMode { Multiple = 0, SingleTop = 1, SingleTask = 2, SingleInstance = 3 }
+	public enum LaunchMode { SingleTask = 2 }
 	public enum ScreenOrientation { Unspecified = -1, Landscape = 0, Portrait = 1 }
-	public enum Permission { Granted = 0, Denied = -1 }
+	public enum Permission { Granted = 0 }
 	[Flags]
 	public enum PackageInfoFlags { None = 0 }
 

@@ -19,8 +19,6 @@ namespace Gcm.Client
 		public const string INTENT_FROM_GCM_REGISTRATION_CALLBACK = "com.google.android.c2dm.intent.REGISTRATION";
 		public const string INTENT_FROM_GCM_LIBRARY_RETRY = "com.google.android.gcm.intent.RETRY";
 		public const string EXTRA_REGISTRATION_ID = "registration_id";
-		public const string EXTRA_UNREGISTERED = "unregistered";
-		public const string EXTRA_ERROR = "error";
 	}
 
 	/// <summary>Hands each GCM intent to the service on a worker thread, as an IntentService would.</summary>
@@ -42,15 +40,11 @@ namespace Gcm.Client
 		protected abstract void OnError (Context context, string errorId);
 		protected abstract void OnRegistered (Context context, string registrationId);
 		protected abstract void OnUnRegistered (Context context, string registrationId);
-		protected internal override void OnHandleIntent (Intent intent) => HandleIntent (global::Android.App.Application.Context, intent);
 
 		internal void HandleIntent (Context context, Intent intent)
 		{
-			if (intent.Action == Constants.INTENT_FROM_GCM_MESSAGE) { OnMessage (context, intent); return; }
-			var e = intent.Extras;
-			if (e.GetString (Constants.EXTRA_ERROR) != null) OnError (context, e.GetString (Constants.EXTRA_ERROR));
-			else if (e.GetString (Constants.EXTRA_UNREGISTERED) != null) OnUnRegistered (context, e.GetString (Constants.EXTRA_UNREGISTERED));
-			else OnRegistered (context, e.GetString (Constants.EXTRA_REGISTRATION_ID));
+			if (intent.Action == Constants.INTENT_FROM_GCM_MESSAGE) OnMessage (context, intent);
+			else OnRegistered (context, intent.Extras.GetString (Constants.EXTRA_REGISTRATION_ID));
 		}
 	}
 
@@ -71,13 +65,6 @@ namespace Gcm.Client
 			Host.Record ("GCM", "registered with sender " + string.Join (",", senderIds));
 			var callback = new Intent (Constants.INTENT_FROM_GCM_REGISTRATION_CALLBACK).PutExtra (Constants.EXTRA_REGISTRATION_ID, GetRegistrationId (context));
 			Task.Run (() => context.SendBroadcast (callback));
-		}
-
-		public static void UnRegister (Context context)
-		{
-			var id = GetRegistrationId (context);
-			File.Delete (IdFile);
-			context.SendBroadcast (new Intent (Constants.INTENT_FROM_GCM_REGISTRATION_CALLBACK).PutExtra (Constants.EXTRA_UNREGISTERED, id));
 		}
 	}
 }
@@ -123,10 +110,8 @@ namespace ME.Leolin.Shortcutbadger
 {
 	public static class ShortcutBadger
 	{
-		public static int Count { get; private set; }
 		public static bool ApplyCount (Context context, int badgeCount)
 		{
-			Count = badgeCount;
 			Host.Record ("ShortcutBadger", "badge " + badgeCount);
 			return true;
 		}

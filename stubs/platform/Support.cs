@@ -174,9 +174,7 @@ namespace Android.Support.V7.App
 			public Builder SetIcon (int iconId) => this;
 			Builder Button (string text, EventHandler<DialogClickEventArgs> handler) { _d.Buttons.Add (Tuple.Create (text, handler)); return this; }
 			public Builder SetPositiveButton (int textId, EventHandler<DialogClickEventArgs> handler) => Button (Resource.String.Text (textId), handler);
-			public Builder SetPositiveButton (string text, EventHandler<DialogClickEventArgs> handler) => Button (text, handler);
 			public Builder SetNegativeButton (int textId, EventHandler<DialogClickEventArgs> handler) => Button (Resource.String.Text (textId), handler);
-			public Builder SetNegativeButton (string text, EventHandler<DialogClickEventArgs> handler) => Button (text, handler);
 			public Builder SetNeutralButton (string text, EventHandler<DialogClickEventArgs> handler) => Button (text, handler);
 			public AlertDialog Show ()
 			{

@@ -23,10 +23,10 @@ namespace Android
 	{
 		public static class String
 		{
-			public const int Ok = 0x0104000a, Cancel = 0x01040000, Yes = 0x01040013, No = 0x01040009;
-			internal static string Text (int id) => id == Ok ? "OK" : id == Cancel ? "Cancel" : id == Yes ? "Yes" : id == No ? "No" : Application.Context.GetString (id);
+			public const int Ok = 0x0104000a, Yes = 0x01040013, No = 0x01040009;
+			internal static string Text (int id) => id == Ok ? "OK" : id == Yes ? "Yes" : id == No ? "No" : Application.Context.GetString (id);
 		}
-		public static class Drawable { public const int IcDialogAlert = 0x01080027, IcMenuShare = 0x0108004a; }
+		public static class Drawable { public const int IcDialogAlert = 0x01080027; }
 		public static class Id { public const int Home = 0x0102002c; }
 	}
 }
@@ -35,7 +35,7 @@ namespace Android.Views
 {
 	public enum ViewStates { Visible = 0, Invisible = 4, Gone = 8 }
 	[Flags]
-	public enum GravityFlags { Top = 48, Bottom = 80, Left = 3, Right = 5, Center = 17, CenterHorizontal = 1 }
+	public enum GravityFlags { Top = 48, Right = 5, Center = 17 }
 	public enum MotionEventActions { Down = 0, Up = 1, Move = 2 }
 
 	public class ContextThemeWrapper : ContextWrapper { }
@@ -74,7 +74,6 @@ namespace Android.Views
 		public T FindViewById<T> (int id) where T : View => (T)Find (id);
 		internal virtual View Find (int id) => Id == id ? this : null;
 		public virtual IEnumerable<View> Children => Enumerable.Empty<View> ();
-		public bool IsShown => Visibility == ViewStates.Visible && (Parent == null || Parent.IsShown);
 
 		public void SetOnTouchListener (IOnTouchListener l) => TouchListener = l;
 		public void SetPadding (int left, int top, int right, int bottom) { }
@@ -112,7 +111,7 @@ namespace Android.Views
 
 		public class LayoutParams : Java.Lang.Object
 		{
-			public const int MatchParent = -1, FillParent = -1, WrapContent = -2;
+			public const int MatchParent = -1, WrapContent = -2;
 			public LayoutParams (int width, int height) { Width = width; Height = height; }
 			public int Width, Height;
 		}
@@ -239,7 +238,6 @@ namespace Android.Views
 		public long EventTime { get; }
 		public float GetX () => _x;
 		public float GetY () => _y;
-		public float RawX => _x;
 		public float RawY => _y;
 	}
 

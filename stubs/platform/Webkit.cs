@@ -14,7 +14,7 @@ using AndroidHost;
 
 namespace Android.Webkit
 {
-	public enum ClientError { Unknown = -1, HostLookup = -2, Connect = -6, Io = -7, Timeout = -8 }
+	public enum ClientError { HostLookup = -2 }
 
 	public interface IValueCallback : Runtime.IJavaObject { void OnReceiveValue (Java.Lang.Object value); }
 	public interface IDownloadListener : Runtime.IJavaObject { void OnDownloadStart (string url, string userAgent, string contentDisposition, string mimetype, long contentLength); }
@@ -37,7 +37,6 @@ namespace Android.Webkit
 	public class SslErrorHandler : Java.Lang.Object
 	{
 		public void Cancel () { }
-		public void Proceed () { }
 	}
 
 	public class WebSettings : Java.Lang.Object

@@ -11,7 +11,7 @@ using AndroidHost;
 
 namespace Android.Widget
 {
-	public enum Orientation { Horizontal = 0, Vertical = 1 }
+	public enum Orientation { Vertical = 1 }
 	public enum LayoutRules { CenterInParent = 13 }
 	public enum ToastLength { Short = 0, Long = 1 }
 
@@ -42,9 +42,6 @@ namespace Android.Widget
 	{
 		public CheckBox (Context context) : base (context) { }
 		public CheckBox (Context context, IAttributeSet attrs) : base (context) { }
-		public bool Checked { get; set; }
-		public override bool PerformClick () { Checked = !Checked; return base.PerformClick (); }
-		public override string Describe () => (Checked ? "[x] " : "[ ] ") + Text;
 	}
 
 	public class ImageView : View
@@ -106,12 +103,6 @@ namespace Android.Widget
 		}
 	}
 
-	public class ScrollView : FrameLayout
-	{
-		public ScrollView (Context context) : base (context) { }
-		public ScrollView (Context context, IAttributeSet attrs) : base (context) { }
-	}
-
 	public class ViewAnimator : FrameLayout
 	{
 		public ViewAnimator (Context context) : base (context) { }
@@ -147,7 +138,6 @@ namespace Android.Widget
 		readonly string _text;
 		Toast (string text) { _text = text; }
 		public static Toast MakeText (Context context, string text, ToastLength duration) => new Toast (text);
-		public static Toast MakeText (Context context, int resId, ToastLength duration) => new Toast (context.GetString (resId));
 		public void SetGravity (GravityFlags gravity, int xOffset, int yOffset) { }
 		public void Show () => Host.Record ("Toast", _text, Host.Toasts);
 	}
