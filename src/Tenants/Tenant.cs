@@ -65,13 +65,9 @@ namespace GaldaLin.TouchApp.Viewer.MultiTenant
 		{
 			List = list;
 			TotalPage = pageNum;
-			TenantCount = tenantCount;
-			NonHiddenCount = nonHiddenCount;
 		}
 
 		public IEnumerable<Tenant> List { get; }
 		public int TotalPage { get; }
-		public int TenantCount { get; }
-		public int NonHiddenCount { get; }
 	}
 }
