@@ -113,6 +113,7 @@ namespace Tests
 			Assert.Equal ("http://127.0.0.1:18090/www/tenants/footer.html", north.FooterUrl);
 			Assert.Equal ("Campus", (await ANApi.FetchApplicationInfoAsync (1)).Name);
 			Assert.Null (await ANApi.FetchApplicationInfoAsync (2));
+			Assert.Null (await ANApi.FetchTenantsAsync (2));
 		}
 
 		[Fact]

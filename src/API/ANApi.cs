@@ -75,8 +75,8 @@ namespace GaldaLin.TouchApp.Viewer.API
 
 			// Select is lazy, so ToTenant runs when the caller enumerates, outside this try block.
 			return tenants.Select (a => a.ToTenant ());
-		} catch (AggregateException ae) {
-				ae.Handle (x => HandleException (x, "Fetch Tenants"));
+		} catch (Exception x) {
+				HandleException (x, "Fetch Tenants");
 				return null;
 		}
 		}
@@ -97,9 +97,9 @@ namespace GaldaLin.TouchApp.Viewer.API
 				// A reply without a tenant list makes Select throw, since Tenant would be null.
 				return new TenantPage(tenantpageapi.Tenant.Select(a => a.ToTenant()), tenantpageapi.PageNum, tenantpageapi.TenantCount, tenantpageapi.NonHiddenCount);
 			}
-			catch (AggregateException ae)
+			catch (Exception x)
 			{
-				ae.Handle(x => HandleException(x, "Fetch Tenants"));
+				HandleException(x, "Fetch Tenants");
 				return null;
 			}
 		}
@@ -116,8 +116,8 @@ namespace GaldaLin.TouchApp.Viewer.API
 				var tenants = JsonConvert.DeserializeObject <IEnumerable<TenantAPIResponse>>(serialized);
 
 				return tenants.Select (a => a.ToTenant ());
-			} catch (AggregateException ae) {
-				ae.Handle (x => HandleException (x, "Fetch Tenants"));
+			} catch (Exception x) {
+				HandleException (x, "Fetch Tenants");
 				return null;
 			}
 		}
@@ -157,8 +157,8 @@ namespace GaldaLin.TouchApp.Viewer.API
 
 				return page.AppInfo;
 
-			} catch (AggregateException ae) {
-				ae.Handle (x => HandleException (x, "Fetch Tenants"));
+			} catch (Exception x) {
+				HandleException (x, "Fetch Tenants");
 				return null;
 			}
 		}
@@ -196,8 +196,8 @@ namespace GaldaLin.TouchApp.Viewer.API
 				var logs = JsonConvert.DeserializeObject <IEnumerable<PushAPIResponse>>(serialized);
 
 				return logs.Select (a => a.ToLogs ());
-			} catch (AggregateException ae) {
-				ae.Handle (x => HandleException (x, "Push History"));
+			} catch (Exception x) {
+				HandleException (x, "Push History");
 				return null;
 			}
 		}
@@ -225,8 +225,8 @@ namespace GaldaLin.TouchApp.Viewer.API
 				var log = JsonConvert.DeserializeObject <PushAPIResponse>(serialized);
 
 				return log.ToLogs ();
-			} catch (AggregateException ae) {
-				ae.Handle (x => HandleException (x, "Fetch Push Log"));
+			} catch (Exception x) {
+				HandleException (x, "Fetch Push Log");
 				return null;
 			}
 		}
