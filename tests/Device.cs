@@ -88,6 +88,9 @@ namespace Tests
 
 		public void Type (string line) => _p.StandardInput.WriteLine (line);
 
+		/// <summary>The index of the line WaitFor matched last.</summary>
+		public int Last { get; private set; }
+
 		/// <summary>Waits for an output line matching the pattern, one not matched before, and returns it.</summary>
 		public string WaitFor (string pattern, int seconds = 20, int from = 0)
 		{
@@ -96,7 +99,7 @@ namespace Tests
 			lock (_out) {
 				while (true) {
 					for (int i = from; i < _out.Count; i++)
-						if (!_used.Contains (i) && re.IsMatch (_out [i])) { _used.Add (i); return _out [i]; }
+						if (!_used.Contains (i) && re.IsMatch (_out [i])) { _used.Add (i); Last = i; return _out [i]; }
 					var left = end - DateTime.UtcNow;
 					if (left <= TimeSpan.Zero) throw new Xunit.Sdk.XunitException ("No line matching " + pattern + " in:\n" + string.Join ("\n", _out));
 					Monitor.Wait (_out, left);

@@ -30,7 +30,7 @@ namespace Tests
 				d.Type ("up");
 				d.Type ("tap settingsReload");
 				d.WaitFor ("FINISH SettingsActivity");
-				d.WaitFor ("Loading Footer");
+				d.WaitFor ("Loading Footer", from: d.Last);
 				d.WaitFor ("PageLoaded: .*index.html");
 			}
 			using (var d = Device.Started (Device.Clinic ())) {
@@ -45,7 +45,9 @@ namespace Tests
 			string data;
 			using (var d = new Device (Device.Clinic (("ShowTourOnStart", "true")))) {
 				data = d.DataDir;
-				Assert.Contains ("#appName TextView \"Welcome to TouchApp\"", d.Screen ("SingleTour"));
+				var first = d.Screen ("SingleTour");
+				Assert.Contains ("#appName TextView \"Welcome to TouchApp\"", first);
+				Assert.Contains ("#indicator0 ImageButton <dot_active>", first);
 				d.Type ("fling left");
 				var screen = d.Screen ("<slide1>");
 				Assert.Contains ("#indicator1 ImageButton <dot_active>", screen);

@@ -92,7 +92,7 @@ namespace Tests
 				d.Type ("menu menu_settings");
 				d.Type ("tap settingsFavorites");
 				d.Type ("fling left");
-				d.Screen ("\\[1\\] South Campus");
+				Assert.Single (d.Screen ("\\[1\\] South Campus").Split ('\n'), l => l.Contains ("Campus Home"));
 				d.Type ("row appScreenListView 1");
 				d.WaitFor ("NotificationHub: registered .* tags \\[app_1,tenant_102\\]");
 				d.WaitFor ("PageLoaded: http://127.0.0.1:18090/www/tenants/south.html");
@@ -122,7 +122,7 @@ namespace Tests
 			var build = Device.Asset ("buildinfo.xml", ("APIv2Token", ""));
 			using (var d = Device.Started (new System.Collections.Generic.Dictionary<string, string> { ["buildinfo.xml"] = build })) {
 				d.WaitFor ("E/ANApi: No API Url or Token provided");
-				d.WaitFor ("Exception Getting PushLog data: InvalidOperationException No API Url or Token provided");
+				d.WaitFor ("E/ANApi: Unexpected InvalidOperationException in Push History");
 			}
 		}
 	}

@@ -30,11 +30,8 @@ namespace GaldaLin.TouchApp.Viewer
 
 		public Tenant CurrentTenant {
 			get {
-				if (!PersistentLayer.Instance.HasKey ("current_tenant")) {
-					return null;
-				}
-				var id = PersistentLayer.Instance.GetInt ("current_tenant", 0);
-				return id == 0 ? ConstructMasterTenant () : FindTenant (id);
+				// No current tenant, or the master (0): callers keep the app's own home, footer and share text.
+				return FindTenant (PersistentLayer.Instance.GetInt ("current_tenant", 0));
 			}
 		}
 

@@ -150,6 +150,9 @@ namespace Android.Views
 				tv.Text = Text ((string)e.Attribute (A + "text"));
 				tv.Hint = Text ((string)e.Attribute (A + "hint"));
 			}
+			var src = (string)e.Attribute (A + "src");
+			if (view is Widget.ImageView iv && src != null)
+				iv.SetImageResource (Host.ResId ("Drawable", src.Substring (src.IndexOf ('/') + 1)));
 			if (view is ViewGroup g)
 				foreach (var c in e.Elements ()) g.AddView (Build (c));
 			return view;
