@@ -11,8 +11,11 @@ namespace Tests
 		public void PushMessageNotifiesSetsBadgeAndOpensItsLink ()
 		{
 			using (var d = Device.Started ()) {
-				d.Type ("push title=Campus \"message=Library open late\" url=http://127.0.0.1:18090/www/app1/page2.html");
-				d.WaitFor ("NotificationManager: notify .* title=\"Campus\" text=\"Library open late\"");
+				for (int i = 0; i < 2; i++) {
+					d.Type ("push title=Campus \"message=Library open late\" url=http://127.0.0.1:18090/www/app1/page2.html");
+					d.WaitFor ("NotificationManager: notify .* title=\"Campus\" text=\"Library open late\"");
+				}
+				Assert.DoesNotContain ("notification 1", d.Screen ("notification 0"));
 				d.WaitFor ("ShortcutBadger: badge 3");
 				d.Type ("notification 0");
 				d.WaitFor ("PageLoaded: http://127.0.0.1:18090/www/app1/page2.html");

@@ -102,12 +102,15 @@ namespace Tests
 				Assert.DoesNotContain ("PromptText", d.Screen ());
 				d.Type ("menu menu_refresh");
 				d.Screen ("PromptText");
+				d.Type ("tap NoButton");
+				d.WaitFor ("allow=False retain=False");
+				d.Type ("menu menu_refresh");
+				d.Screen ("PromptText");
 				d.Type ("tap AlwaysButton");
 				d.WaitFor ("allow=True retain=True");
 				d.Type ("menu menu_refresh");
-				d.Screen ("PromptText");
-				d.Type ("tap NoButton");
-				d.WaitFor ("allow=False retain=False");
+				d.WaitFor ("allow=True retain=True");
+				Assert.DoesNotContain ("PromptText", d.Screen ());
 			}
 		}
 
@@ -126,7 +129,7 @@ namespace Tests
 				d.Type ("choose");
 				d.WaitFor ("file chooser result: none");
 				d.Type ("link TouchWebView Book in a new window");
-				d.WaitFor ("load http://127.0.0.1:18090/www/app2/book.html");
+				d.WaitFor ("START external \\{ act=android.intent.action.VIEW dat=http://127.0.0.1:18090/www/app2/book.html");
 				d.Type ("link TouchWebView intro");
 				var screen = d.Screen ("#videoView");
 				Assert.DoesNotContain ("#htmlView", screen);

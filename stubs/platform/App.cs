@@ -213,7 +213,7 @@ namespace Android.App
 	public class Notification : Java.Lang.Object
 	{
 		public string Title, Text;
-		public int Icon;
+		internal int Id;
 		public PendingIntent ContentIntent;
 		public bool AutoCancel;
 
@@ -223,7 +223,7 @@ namespace Android.App
 			public Builder (Context context) { }
 			public Builder SetContentTitle (string title) { _n.Title = title; return this; }
 			public Builder SetContentText (string text) { _n.Text = text; return this; }
-			public Builder SetSmallIcon (int icon) { _n.Icon = icon; return this; }
+			public Builder SetSmallIcon (int icon) => this;
 			public Builder SetContentIntent (PendingIntent intent) { _n.ContentIntent = intent; return this; }
 			public Builder SetAutoCancel (bool autoCancel) { _n.AutoCancel = autoCancel; return this; }
 			public Notification Build () => _n;
@@ -235,7 +235,12 @@ namespace Android.App
 	{
 		public void Notify (int id, Notification notification)
 		{
-			lock (Host.Notifications) Host.Notifications.Add (notification);
+			lock (Host.Notifications) {
+				var shown = Host.Notifications.FindIndex (n => n.Id == id);
+				notification.Id = id;
+				if (shown < 0) Host.Notifications.Add (notification);
+				else Host.Notifications [shown] = notification;
+			}
 			Log.Info ("NotificationManager", string.Format ("notify id={0} title=\"{1}\" text=\"{2}\"", id, notification.Title, notification.Text));
 		}
 	}
@@ -311,7 +316,6 @@ namespace AndroidHost
 			if (!MainLooper.IsMain) { MainLooper.Post (() => Start (from, intent, requestCode)); return; }
 			if (intent.Component == null) {
 				Host.Record (TAG, "START external " + intent, null);
-				lock (Host.ExternalIntents) Host.ExternalIntents.Add (intent);
 				if (requestCode >= 0 && from is Activity asker) PendingResult = Tuple.Create (asker, requestCode);
 				return;
 			}

@@ -20,11 +20,7 @@ namespace Android.Content
 		public ActivityNotFoundException (string message = null) : base (message) { }
 	}
 
-	public class DialogClickEventArgs : EventArgs
-	{
-		public DialogClickEventArgs (int which) { Which = which; }
-		public int Which { get; }
-	}
+	public class DialogClickEventArgs : EventArgs { }
 
 	/// <summary>The app's context; every context shares the host's data dir, assets and resources.</summary>
 	public class Context : Java.Lang.Object

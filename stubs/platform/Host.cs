@@ -68,9 +68,7 @@ namespace AndroidHost
 		public static volatile bool NetworkAvailable = true;
 		public static readonly List<Exception> Crashes = new List<Exception> ();
 		public static readonly List<string> Toasts = new List<string> ();
-		public static readonly List<Intent> ExternalIntents = new List<Intent> ();
 		public static readonly List<Notification> Notifications = new List<Notification> ();
-		public static readonly List<string> Scripts = new List<string> ();
 		public static Android.Support.V7.App.AlertDialog Dialog;
 
 		public static void Init (Assembly app, string appDir, string dataDir, string assetsOverlay = null)

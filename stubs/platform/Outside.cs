@@ -71,38 +71,19 @@ namespace Gcm.Client
 
 namespace Microsoft.Azure.NotificationHubs.Android
 {
-	public class Registration
-	{
-		public string PNSHandle, RegistrationId;
-		public string [] Tags;
-	}
-
-	/// <summary>Records each device's registration and its tags, as the hub would keep them.</summary>
+	/// <summary>Logs each device's registration and its tags.</summary>
 	public class NotificationHub
 	{
-		public static readonly Dictionary<string, Registration> Registrations = new Dictionary<string, Registration> ();
-		readonly string _hub;
-
 		public NotificationHub (string notificationHubPath, string connectionString, Context context)
 		{
 			if (string.IsNullOrWhiteSpace (notificationHubPath) || string.IsNullOrWhiteSpace (connectionString))
 				throw new ArgumentException ("Hub name and connection string are required");
-			_hub = notificationHubPath;
 		}
 
-		public Registration Register (string pnsHandle, params string [] tags)
-		{
-			var r = new Registration { PNSHandle = pnsHandle, RegistrationId = _hub + "/" + pnsHandle, Tags = tags };
-			lock (Registrations) Registrations [pnsHandle] = r;
+		public void Register (string pnsHandle, params string [] tags) =>
 			Host.Record ("NotificationHub", "registered " + pnsHandle + " tags [" + string.Join (",", tags) + "]");
-			return r;
-		}
 
-		public void UnregisterAll (string pnsHandle)
-		{
-			lock (Registrations) Registrations.Remove (pnsHandle);
-			Host.Record ("NotificationHub", "unregistered " + pnsHandle);
-		}
+		public void UnregisterAll (string pnsHandle) => Host.Record ("NotificationHub", "unregistered " + pnsHandle);
 	}
 }
 
@@ -130,7 +111,6 @@ namespace Android.Gms.Analytics
 	/// <summary>Records each hit with the tracking id it was sent for.</summary>
 	public class Tracker
 	{
-		public static readonly List<string> Hits = new List<string> ();
 		readonly string _id;
 		readonly Dictionary<string, string> _fields = new Dictionary<string, string> ();
 		internal Tracker (string id) { _id = id; }
@@ -140,7 +120,7 @@ namespace Android.Gms.Analytics
 		public void Send (IDictionary<string, string> hit)
 		{
 			var all = _fields.Concat (hit).Select (kv => kv.Key + "=" + kv.Value);
-			Host.Record ("Analytics", _id + " " + string.Join (" ", all), Hits);
+			Host.Record ("Analytics", _id + " " + string.Join (" ", all));
 		}
 	}
 

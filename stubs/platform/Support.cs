@@ -45,8 +45,7 @@ namespace Android.Support.V4.App
 
 	public abstract class FragmentStatePagerAdapter : V4.View.PagerAdapter
 	{
-		protected FragmentStatePagerAdapter (FragmentManager fm) { Manager = fm; }
-		internal FragmentManager Manager { get; }
+		protected FragmentStatePagerAdapter (FragmentManager fm) { }
 		public abstract Fragment GetItem (int position);
 	}
 
@@ -159,7 +158,7 @@ namespace Android.Support.V7.App
 		{
 			var b = Buttons.FirstOrDefault (x => x.Item1 == text) ?? throw new ArgumentException ("No dialog button " + text);
 			Host.Dialog = null;
-			b.Item2?.Invoke (this, new DialogClickEventArgs (Buttons.IndexOf (b)));
+			b.Item2?.Invoke (this, new DialogClickEventArgs ());
 		}
 
 		public override string ToString () => string.Format ("dialog \"{0}\" \"{1}\" [{2}]", Title, Message, string.Join ("|", Buttons.Select (b => b.Item1)));

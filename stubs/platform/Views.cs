@@ -148,7 +148,6 @@ namespace Android.Views
 			view.Visibility = vis == "gone" ? ViewStates.Gone : vis == "invisible" ? ViewStates.Invisible : ViewStates.Visible;
 			if (view is Widget.TextView tv) {
 				tv.Text = Text ((string)e.Attribute (A + "text"));
-				tv.Hint = Text ((string)e.Attribute (A + "hint"));
 			}
 			var src = (string)e.Attribute (A + "src");
 			if (view is Widget.ImageView iv && src != null)
@@ -207,7 +206,6 @@ namespace Android.Views
 	public class Menu : Java.Lang.Object, IContextMenu
 	{
 		public List<MenuItem> Items { get; } = new List<MenuItem> ();
-		public string HeaderTitle { get; private set; }
 		public IMenuItem FindItem (int id) => Items.FirstOrDefault (i => i.ItemId == id);
 		public IMenuItem Add (int groupId, int itemId, int order, string title)
 		{
@@ -215,7 +213,7 @@ namespace Android.Views
 			Items.Add (item);
 			return item;
 		}
-		public IContextMenu SetHeaderTitle (string title) { HeaderTitle = title; return this; }
+		public IContextMenu SetHeaderTitle (string title) => this;
 	}
 
 	public class MenuItem : Java.Lang.Object, IMenuItem

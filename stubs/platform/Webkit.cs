@@ -132,7 +132,7 @@ namespace Android.Webkit
 
 		public void EvaluateJavascript (string script, IValueCallback resultCallback)
 		{
-			Host.Record (TAG, "script: " + script, Host.Scripts);
+			Host.Record (TAG, "script: " + script);
 			resultCallback?.OnReceiveValue (new Java.Lang.String ("null"));
 		}
 
@@ -145,10 +145,11 @@ namespace Android.Webkit
 			Navigate (url);
 		}
 
-		/// <summary>A link tapped in the page: the client may take it over, else it loads here.</summary>
+		/// <summary>A link tapped in the page: the client may take it over, else it loads here; with no client it goes to the system.</summary>
 		public void ClickLink (string url)
 		{
-			if (_client == null || !_client.ShouldOverrideUrlLoading (this, url)) LoadUrl (url);
+			if (_client == null) Context.StartActivity (new Intent (Intent.ActionView, Net.Uri.Parse (url)));
+			else if (!_client.ShouldOverrideUrlLoading (this, url)) LoadUrl (url);
 		}
 
 		void Navigate (string url)
@@ -173,8 +174,11 @@ namespace Android.Webkit
 				}
 				_chrome?.OnProgressChanged (this, 100);
 				_client?.OnPageFinished (this, url);
-				if (error == null && Settings.JavaScriptEnabled && body.Contains ("navigator.geolocation"))
-					_chrome?.OnGeolocationPermissionsShowPrompt (new Uri (url).GetLeftPart (UriPartial.Authority) + "/", new GeoCallback ());
+				if (error == null && Settings.JavaScriptEnabled && body.Contains ("navigator.geolocation")) {
+					var origin = new Uri (url).GetLeftPart (UriPartial.Authority) + "/";
+					if (GeoCallback.Retained.TryGetValue (origin, out var allow)) new GeoCallback ().Invoke (origin, allow, true);
+					else _chrome?.OnGeolocationPermissionsShowPrompt (origin, new GeoCallback ());
+				}
 			}));
 		}
 
@@ -225,7 +229,7 @@ namespace Android.Webkit
 				else if (attrs.Contains ("download"))
 					_download?.OnDownloadStart (abs, null, null, Attr ("type"), 0);
 				else if (Attr ("target") == "_blank") {
-					var msg = new OS.Message (x => ((WebViewTransport)x.Obj).WebView?.LoadUrl (abs)) { Obj = new WebViewTransport () };
+					var msg = new OS.Message (x => ((WebViewTransport)x.Obj).WebView?.ClickLink (abs)) { Obj = new WebViewTransport () };
 					if (_chrome == null || !Settings.SupportMultipleWindows || !_chrome.OnCreateWindow (this, false, true, msg)) LoadUrl (abs);
 				} else
 					ClickLink (abs);
@@ -238,9 +242,16 @@ namespace Android.Webkit
 
 		public class WebViewTransport : Java.Lang.Object { public WebView WebView { get; set; } }
 
+		/// <summary>A retained answer is kept for its origin for the rest of the process, and given again without a prompt.</summary>
 		class GeoCallback : Java.Lang.Object, GeolocationPermissions.ICallback
 		{
-			public void Invoke (string origin, bool allow, bool retain) => Host.Record (TAG, string.Format ("geolocation {0} allow={1} retain={2}", origin, allow, retain));
+			internal static readonly Dictionary<string, bool> Retained = new Dictionary<string, bool> ();
+
+			public void Invoke (string origin, bool allow, bool retain)
+			{
+				if (retain) Retained [origin] = allow;
+				Host.Record (TAG, string.Format ("geolocation {0} allow={1} retain={2}", origin, allow, retain));
+			}
 		}
 
 		class FileCallback : Java.Lang.Object, IValueCallback

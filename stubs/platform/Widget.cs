@@ -20,7 +20,6 @@ namespace Android.Widget
 		public TextView (Context context) : base (context) { }
 		public TextView (Context context, IAttributeSet attrs) : base (context) { }
 		public string Text { get; set; }
-		public string Hint { get; set; }
 		public GravityFlags Gravity { get; set; }
 		public void SetText (int resid) => Text = Context.GetString (resid);
 		public override string Describe () => Text;
