@@ -315,7 +315,7 @@ namespace AndroidHost
 		{
 			if (!MainLooper.IsMain) { MainLooper.Post (() => Start (from, intent, requestCode)); return; }
 			if (intent.Component == null) {
-				Host.Record (TAG, "START external " + intent, null);
+				Host.Record (TAG, "START external " + intent);
 				if (requestCode >= 0 && from is Activity asker) PendingResult = Tuple.Create (asker, requestCode);
 				return;
 			}

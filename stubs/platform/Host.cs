@@ -57,7 +57,7 @@ namespace AndroidHost
 		}
 	}
 
-	/// <summary>The device: app files, the network switch, and what the app showed (toasts, dialogs, notifications, started intents).</summary>
+	/// <summary>The device: app files, the network switch, and what the app showed (toasts, dialogs, notifications).</summary>
 	public static class Host
 	{
 		public static string AppDir { get; private set; }

@@ -146,9 +146,8 @@ namespace Android.Views
 			view.Id = RefId ((string)e.Attribute (A + "id"));
 			var vis = (string)e.Attribute (A + "visibility");
 			view.Visibility = vis == "gone" ? ViewStates.Gone : vis == "invisible" ? ViewStates.Invisible : ViewStates.Visible;
-			if (view is Widget.TextView tv) {
+			if (view is Widget.TextView tv)
 				tv.Text = Text ((string)e.Attribute (A + "text"));
-			}
 			var src = (string)e.Attribute (A + "src");
 			if (view is Widget.ImageView iv && src != null)
 				iv.SetImageResource (Host.ResId ("Drawable", src.Substring (src.IndexOf ('/') + 1)));
