@@ -42,7 +42,7 @@ namespace GaldaLin.TouchApp.Viewer
 		public async Task UpdateCurrentTenant ()
 		{
 			var current = CurrentTenant;
-			if (current == null || current.Id == 0) {
+			if (current == null) {
 				return;
 			}
 			var tenant = await ANApi.FetchTenantAsync (AppCore.CurrentAppInfo.AppId, current.Id).ConfigureAwait (false);

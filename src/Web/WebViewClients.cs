@@ -40,7 +40,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
 		public override void OnReceivedError (WebView view, ClientError errorCode, string description, string failingUrl)
 		{
-			ReceivedError?.Invoke (this, new WebViewErrorEventArgs (view, errorCode, description, failingUrl));
+			ReceivedError?.Invoke (this, new WebViewErrorEventArgs (view, description, failingUrl));
 		}
 
 		public override void OnReceivedSslError (WebView view, SslErrorHandler handler, SslError error)
@@ -141,7 +141,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 		{
 			_failed = true;
 			IsLoaded = false;
-			ReceivedError?.Invoke (this, new WebViewErrorEventArgs (view, errorCode, description, failingUrl));
+			ReceivedError?.Invoke (this, new WebViewErrorEventArgs (view, description, failingUrl));
 		}
 	}
 

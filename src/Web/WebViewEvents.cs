@@ -52,14 +52,12 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
 	public class WebViewErrorEventArgs : WebViewEventArgs
 	{
-		public WebViewErrorEventArgs (WebView view, ClientError errorCode, string description, string failingUrl) : base (view)
+		public WebViewErrorEventArgs (WebView view, string description, string failingUrl) : base (view)
 		{
-			ErrorCode = errorCode;
 			Description = description;
 			FailingUrl = failingUrl;
 		}
 
-		public ClientError ErrorCode { get; }
 		public string Description { get; }
 		public string FailingUrl { get; }
 	}

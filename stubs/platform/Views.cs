@@ -281,12 +281,11 @@ namespace Android.Views
 		{
 			public FlingEventArgs (bool handled, MotionEvent e1, MotionEvent e2, float velocityX, float velocityY)
 			{
-				Handled = handled; E1 = e1; E2 = e2; VelocityX = velocityX; VelocityY = velocityY;
+				Handled = handled; E1 = e1; E2 = e2; VelocityY = velocityY;
 			}
 			public bool Handled { get; set; }
 			public MotionEvent E1 { get; }
 			public MotionEvent E2 { get; }
-			public float VelocityX { get; }
 			public float VelocityY { get; }
 		}
 
@@ -294,13 +293,9 @@ namespace Android.Views
 		{
 			public ScrollEventArgs (bool handled, MotionEvent e1, MotionEvent e2, float distanceX, float distanceY)
 			{
-				Handled = handled; E1 = e1; E2 = e2; DistanceX = distanceX; DistanceY = distanceY;
+				Handled = handled;
 			}
 			public bool Handled { get; set; }
-			public MotionEvent E1 { get; }
-			public MotionEvent E2 { get; }
-			public float DistanceX { get; }
-			public float DistanceY { get; }
 		}
 	}
 }
