@@ -16,10 +16,9 @@ namespace AndroidHost
 {
 	public static class Commands
 	{
-		static int _toastsShown, _notificationsShown;
+		static int _toastsShown;
 		static Activity Top => ActivityManager.Top ?? throw new InvalidOperationException ("No activity");
 
-		static IEnumerable<View> All (View v) => new [] { v }.Concat (v.Children.SelectMany (All));
 		static IEnumerable<View> Shown (View v) => v.Visibility != ViewStates.Visible ? Enumerable.Empty<View> () : new [] { v }.Concat (v.Children.SelectMany (Shown));
 
 		static View Find (string idName, int nth = 0)

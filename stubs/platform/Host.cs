@@ -117,13 +117,6 @@ namespace AndroidHost
 		public static string ResName (string kind, int id) =>
 			Res (kind)?.GetFields ().FirstOrDefault (f => (int)f.GetRawConstantValue () == id)?.Name;
 
-		public static string ResFile (string dir, string name)
-		{
-			foreach (var ext in new [] { ".xml", ".axml", ".png" }) {
-				var p = Path.Combine (AppDir, "Resources", dir, name + ext);
-				if (File.Exists (p)) return p;
-			}
-			throw new FileNotFoundException ("No resource " + dir + "/" + name);
-		}
+		public static string ResFile (string dir, string name) => Path.Combine (AppDir, "Resources", dir, name + ".xml");
 	}
 }

@@ -97,9 +97,7 @@ static class Program
 		switch (Path.GetExtension (file)) {
 		case ".html": return "text/html";
 		case ".png": return "image/png";
-		case ".jpg": return "image/jpeg";
 		case ".mp4": return "video/mp4";
-		case ".mp3": return "audio/mpeg";
 		case ".xlsx": return "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet";
 		case ".docx": return "application/vnd.openxmlformats-officedocument.wordprocessingml.document";
 		case ".pdf": return "application/pdf";
