@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Threading.Tasks;
+using GaldaLin.TouchApp.Viewer;
 using GaldaLin.TouchApp.Viewer.API;
 using Xunit;
 
@@ -93,6 +94,10 @@ namespace Tests
 			Assert.Equal (4, (await ANApi.FetchPushHistoryAsync (1)).Count ());
 			var log = await ANApi.FetchPushLogAsync (1, 6);
 			Assert.Equal ("South canteen menu", log.Message);
+			var running = AppCore.PushLogDB.RefreshDataAsync (30);
+			await AppCore.PushLogDB.RefreshDataAsync (30);
+			Assert.True (running.IsCompleted);
+			Assert.Equal (3, AppCore.PushLogDB.GetNewLogCount ());
 		}
 	}
 }

@@ -28,6 +28,7 @@ namespace GaldaLin.TouchApp.Viewer
 		const string REFRESH_KEY = "pushlog_next_refresh";
 		const int REFRESH_MINUTES = 5;
 		readonly SQLiteConnection _db;
+		Task _refresh;
 
 		public PushLogDB (SQLiteConnection db)
 		{
@@ -35,7 +36,20 @@ namespace GaldaLin.TouchApp.Viewer
 			_db.CreateTable<Logs> ();
 		}
 
-		public async Task RefreshDataAsync (int days)
+		/// <summary>
+		/// A refresh asked for while one runs waits for that one, unless the timeout was reset since.
+		/// </summary>
+		public Task RefreshDataAsync (int days)
+		{
+			lock (_db) {
+				if (_refresh == null || _refresh.IsCompleted) {
+					_refresh = Refresh (days);
+				}
+				return _refresh;
+			}
+		}
+
+		async Task Refresh (int days)
 		{
 			var now = DateTime.UtcNow;
 			if (PersistentLayer.Instance.GetDateTime (REFRESH_KEY, DateTime.MinValue) > now) {
@@ -68,6 +82,7 @@ namespace GaldaLin.TouchApp.Viewer
 
 		public void ResetRefreshTimeout ()
 		{
+			_refresh = null;
 			PersistentLayer.Instance.Edit ().RemoveKey (REFRESH_KEY).Commit ();
 		}
 
