@@ -193,9 +193,8 @@ namespace Android.App
 			public Request (Net.Uri uri) { Uri = uri; }
 			public Net.Uri Uri { get; }
 			public Dictionary<string, string> Headers { get; } = new Dictionary<string, string> ();
-			public string MimeType { get; private set; }
 			public Request AddRequestHeader (string header, string value) { Headers [header] = value; return this; }
-			public Request SetMimeType (string mimeType) { MimeType = mimeType; return this; }
+			public Request SetMimeType (string mimeType) => this;
 			public void AllowScanningByMediaScanner () { }
 			public Request SetNotificationVisibility (DownloadVisibility visibility) => this;
 		}

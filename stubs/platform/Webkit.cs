@@ -28,9 +28,7 @@ namespace Android.Webkit
 
 	public class WebResourceResponse : Java.Lang.Object
 	{
-		public WebResourceResponse (string mimeType, string encoding, Stream data) { MimeType = mimeType; Encoding = encoding; Data = data; }
-		public string MimeType { get; }
-		public string Encoding { get; }
+		public WebResourceResponse (string mimeType, string encoding, Stream data) { Data = data; }
 		public Stream Data { get; }
 	}
 
