@@ -157,8 +157,8 @@ namespace GaldaLin.TouchApp.Viewer
 				// tenant text "See b.com" gives "Visit us at b.com".
 				if (IsMulti) {
 					var currentTenant = TenantDB.CurrentTenant;
-					// A tenant Id of 0 keeps the app's own share text.
-					if (currentTenant != null && currentTenant.Id != 0) {
+					// A tenant Id of 0, or a share text missing on either side, keeps the app's own.
+					if (currentTenant != null && currentTenant.Id != 0 && content != null && currentTenant.ShareContent != null) {
 						var pieces = content.Split(' ').Where (f=>!string.IsNullOrWhiteSpace(f)).ToList();
 						string str = string.Empty;
 						for (int i = 0; i < pieces.Count () - 1; i++) {

@@ -86,6 +86,7 @@ namespace GaldaLin.TouchApp.Viewer
 						return new CacheResponse (request.RequestUri, resp);
 					}
 				}
+				resp?.Close ();
 				return null;
 			} catch {
 				throw;
@@ -125,6 +126,8 @@ namespace GaldaLin.TouchApp.Viewer
 						// 4xx codes are client errors, and obviously wouldn't be resolved by retry
 						return Task.FromResult (false);
 					}
+					// This attempt's answer is dropped for the retry, so its connection is given back.
+					resp.Close ();
 					return Task.FromResult (true);
 				}).ConfigureAwait (false);
 				var resp = webResp as HttpWebResponse;
@@ -138,8 +141,9 @@ namespace GaldaLin.TouchApp.Viewer
 						return result;
 					}
 				}
-				// After the retries run out on server or network errors, the method returns null
-				// rather than throwing.
+				// After the retries run out on server or network errors, the last answer is closed
+				// and the method returns null rather than throwing.
+				resp?.Close ();
 				result = null;
 			} catch (OperationCanceledException) {
 				throw;

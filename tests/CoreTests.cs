@@ -20,7 +20,8 @@ namespace Tests
 			public override string DefaultUserAgent => "test";
 			public override IFileSystemAdapter FileSys => DefaultFileSystemAdapter.Instance;
 			public override IPushLogDB PushLogDB => null;
-			public override ITenantDB TenantDB => null;
+			public ITenantDB Tenants;
+			public override ITenantDB TenantDB => Tenants;
 			public override IFavoriteDB FavoriteDB => null;
 			public override IAnalytics Analytics => null;
 			protected override AppInfo LoadBundleAppInfo () => _bundle.StreamCopy ();
@@ -56,6 +57,26 @@ namespace Tests
 			Assert.Equal ("http://other.test/f.html", core.GetFixedFooterUrl ("http://other.test/f.html"));
 			Assert.Null (core.GetFixedFooterUrl (" "));
 			Assert.Null (core.ShareContent);
+		}
+
+		[Fact]
+		public void MultiTenantShareTextEndsWithTheTenantsLastWordUnlessOneSideHasNone ()
+		{
+			InProcess.Init ();
+			var db = new SQLiteConnection (new SQLite.Net.Platform.XamarinAndroid.SQLitePlatformAndroid (), Path.GetTempFileName ());
+			var tenants = new TenantDB (db);
+			db.Insert (new Tenant { Id = 901, ShareContent = "See b.com" });
+			db.Insert (new Tenant { Id = 902 });
+			var core = new Core (new AppInfo { IsMultiTenant = true, ShareContent = "Visit us at a.com" }) { Tenants = tenants };
+			try {
+				PersistentLayer.Instance.Edit ().PutInt ("current_tenant", 901).Commit ();
+				Assert.Equal ("Visit us at b.com", core.ShareContent);
+				Assert.Null (new Core (new AppInfo { IsMultiTenant = true }) { Tenants = tenants }.ShareContent);
+				PersistentLayer.Instance.Edit ().PutInt ("current_tenant", 902).Commit ();
+				Assert.Equal ("Visit us at a.com", core.ShareContent);
+			} finally {
+				PersistentLayer.Instance.Edit ().PutInt ("current_tenant", 0).Commit ();
+			}
 		}
 
 		[Fact]

@@ -31,8 +31,8 @@ namespace GaldaLin.TouchApp.Viewer.API
                 throw new InvalidOperationException("No API Url or Token provided");
             }
 
-			// A new handler and client are made on every call and never disposed, so no state is
-			// shared between requests.
+			// A new handler and client are made on every call, so no state is shared between
+			// requests; each caller disposes its client, and the handler with it.
 			var handler = new HttpClientHandler ();
 			if (handler.SupportsAutomaticDecompression)
 			{
@@ -66,10 +66,10 @@ namespace GaldaLin.TouchApp.Viewer.API
 		{
 		try
 		{
-			var client = MakeClient ();
+			using var client = MakeClient ();
 			var res = await client.GetAsync ("/v1.0/ta/apps/"+appId+"/tenants/").ConfigureAwait (false);
-			// The status code is not checked, so an error reply body is handed to the JSON reader
-			// as if it were data.
+			// An error status throws, so an error reply body is never read as data.
+			res.EnsureSuccessStatusCode ();
 			var serialized = await res.Content.ReadAsStringAsync ().ConfigureAwait (false);
 				var tenants = JsonConvert.DeserializeObject <IEnumerable<TenantAPIResponse>>(serialized);
 
@@ -86,10 +86,11 @@ namespace GaldaLin.TouchApp.Viewer.API
 		{
 			try
 			{
-				var client = MakeClient();
+				using var client = MakeClient();
 				// displayCount is accepted but never sent; the server decides how many tenants a
 				// page holds.
 				var res = await client.GetAsync("/v1.0/ta/apps/" + appId + "/tenants/?page=" + page).ConfigureAwait(false);
+				res.EnsureSuccessStatusCode();
 				var serialized = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
 				var tenantpageapi = JsonConvert.DeserializeObject<TenantPageAPIResponse>(serialized);
 
@@ -108,10 +109,11 @@ namespace GaldaLin.TouchApp.Viewer.API
 		{
 			try
 			{
-				var client = MakeClient ();
+				using var client = MakeClient ();
 				// A null filter becomes an empty keyword, and escaping keeps characters like '&'
 				// or spaces from breaking the query string.
 				var res = await client.GetAsync ("/v1.0/ta/apps/"+appId+"/tenants/?keyword="+Uri.EscapeDataString (searchFilter ?? "")).ConfigureAwait (false);
+				res.EnsureSuccessStatusCode ();
 				var serialized = await res.Content.ReadAsStringAsync ().ConfigureAwait (false);
 				var tenants = JsonConvert.DeserializeObject <IEnumerable<TenantAPIResponse>>(serialized);
 
@@ -129,8 +131,9 @@ namespace GaldaLin.TouchApp.Viewer.API
 		{
 			try
 			{
-				var client = MakeClient ();
+				using var client = MakeClient ();
 				var res = await client.GetAsync ("/v1.0/ta/apps/" + appId + "/tenants/" + tenantId + "/").ConfigureAwait (false);
+				res.EnsureSuccessStatusCode ();
 				var serialized = await res.Content.ReadAsStringAsync ().ConfigureAwait (false);
 				var tenant = JsonConvert.DeserializeObject <TenantAPIResponse>(serialized);
 
@@ -150,8 +153,9 @@ namespace GaldaLin.TouchApp.Viewer.API
 		{
 			try
 			{
-				var client = MakeClient ();
+				using var client = MakeClient ();
 				var res = await client.GetAsync ("/v1.0/ta/apps/" + appId + "/").ConfigureAwait (false);
+				res.EnsureSuccessStatusCode ();
 				var serialized = await res.Content.ReadAsStringAsync ().ConfigureAwait (false);
 				var page = JsonConvert.DeserializeObject <AppInfoAPIPageResponse>(serialized);
 
@@ -173,7 +177,7 @@ namespace GaldaLin.TouchApp.Viewer.API
 		{
 			try
 			{
-				var client = MakeClient ();
+				using var client = MakeClient ();
 				var builder = new StringBuilder ("/v1.0/ta/apps/" + appId + "/pushlogs/");
 
 				if (null != tenantIds && tenantIds.Any())
@@ -192,6 +196,7 @@ namespace GaldaLin.TouchApp.Viewer.API
 				client.DefaultRequestHeaders.Clear ();
 
 				var res = await client.GetAsync (builder.ToString ()).ConfigureAwait (false);
+				res.EnsureSuccessStatusCode ();
 				var serialized = await res.Content.ReadAsStringAsync ().ConfigureAwait (false);
 				var logs = JsonConvert.DeserializeObject <IEnumerable<PushAPIResponse>>(serialized);
 
@@ -212,7 +217,7 @@ namespace GaldaLin.TouchApp.Viewer.API
 		{
 			try
 			{
-				var client = MakeClient ();
+				using var client = MakeClient ();
 
 				// Clearing every default header drops the Bearer token, Accept and User-Agent;
 				// this call is sent without authorization.
@@ -221,6 +226,7 @@ namespace GaldaLin.TouchApp.Viewer.API
 				// This path does not start with the "/v1.0/ta/apps/" prefix the other calls use,
 				// though it is still resolved against the same base address.
 				var res = await client.GetAsync ("/pushlogs/api/" + appId + "/logs/" + logId + "/detail/").ConfigureAwait (false);
+				res.EnsureSuccessStatusCode ();
 				var serialized = await res.Content.ReadAsStringAsync ().ConfigureAwait (false);
 				var log = JsonConvert.DeserializeObject <PushAPIResponse>(serialized);
 
