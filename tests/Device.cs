@@ -107,8 +107,8 @@ namespace Tests
 			}
 		}
 
-		/// <summary>True when a line matching the pattern appeared anywhere in the output so far.</summary>
-		public bool Saw (string pattern) { lock (_out) return _out.Any (l => Regex.IsMatch (l, pattern)); }
+		/// <summary>True when a line matching the pattern appeared in the output so far (from the given line on).</summary>
+		public bool Saw (string pattern, int from = 0) { lock (_out) return _out.Skip (from).Any (l => Regex.IsMatch (l, pattern)); }
 
 		/// <summary>The screen print, once it shows what the pattern asks for.</summary>
 		public string Screen (string pattern = "", int seconds = 20)

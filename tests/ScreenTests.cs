@@ -90,7 +90,15 @@ namespace Tests
 				d.Type ("context appScreenListView 1 Edit");
 				d.Screen ("#favoriteName EditText \"Campus Events\"");
 				d.Type ("back");
-				d.Type ("context appScreenListView 1 Delete");
+				// Deleting Campus Home, which has no edit button, hands its row to Campus Events with the button back.
+				d.Type ("context appScreenListView 0 Edit");
+				d.Screen ("#favoriteName EditText \"Campus Home\"");
+				d.Type ("tap favoriteDelete");
+				d.Screen ("^      \\[0\\] Campus Events");
+				d.Type ("tap ImageEditFavorite 0");
+				d.Screen ("#favoriteName EditText \"Campus Events\"");
+				d.Type ("back");
+				d.Type ("context appScreenListView 0 Delete");
 				Assert.DoesNotContain ("Campus Events", d.Screen ("FavoritesActivity"));
 				d.Type ("fling left");
 				d.Screen ("\\[0\\] Campus Home \\| http://127.0.0.1:18090/www/app1/index.html");

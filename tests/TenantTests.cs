@@ -41,6 +41,22 @@ namespace Tests
 				d.WaitFor ("PageLoaded: http://127.0.0.1:18090/www/tenants/north.html");
 				Assert.Contains ("page \"North Campus\"", d.Screen ("MainActivity"));
 				Assert.Contains ("<int name=\"current_tenant\">101</int>", File.ReadAllText (Path.Combine (d.DataDir, "shared_prefs", "app_prefs.xml")));
+				d.Type ("back");
+				d.WaitFor ("Task is empty");
+			}
+		}
+
+		[Fact]
+		public void ChooserKeepsTheLauncherIconWhenAnIconCannotBeFetched ()
+		{
+			var port = Device.PrivateServer (out var data);
+			File.Delete (Path.Combine (data, "www", "icons", "north.png"));
+			var build = Device.Asset ("buildinfo.xml", ("APIv2Url", $"http://127.0.0.1:{port}/"));
+			using (var d = Device.Started (new System.Collections.Generic.Dictionary<string, string> { ["buildinfo.xml"] = build })) {
+				d.Type ("menu menu_settings");
+				d.Type ("tap settingsTenant");
+				d.WaitFor ("W/TenantDB: No icon for tenant 101");
+				Assert.Contains ("[1] <bnet_icon_launcher> | North Campus", d.Screen ("\\[2\\] <bitmap"));
 			}
 		}
 
@@ -82,20 +98,39 @@ namespace Tests
 				d.Type ("row listTenants 2");
 				d.WaitFor ("PageLoaded: .*south.html");
 				d.Type ("menu menu_settings");
+				d.Type ("tap settingsTenant");
+				d.Screen ("North Campus");
+				d.Type ("row listTenants 1");
+				d.WaitFor ("PageLoaded: .*north.html");
+				d.Type ("menu menu_settings");
 				d.Type ("tap settingsFavorites");
 				d.Type ("fling left");
-				var screen = d.Screen ("\\[1\\] South Campus");
+				var screen = d.Screen ("\\[2\\] North Campus");
 				Assert.Contains ("[0] Campus Home | http://127.0.0.1:18090/www/app1/index.html", screen);
 				d.Type ("tap ImageOpenFavorite 0");
+				d.WaitFor ("FINISH FavoritesActivity");
 				d.WaitFor ("NotificationHub: registered .* tags \\[app_1\\]$");
 				d.WaitFor ("PageLoaded: http://127.0.0.1:18090/www/app1/index.html");
 				d.Type ("menu menu_settings");
 				d.Type ("tap settingsFavorites");
 				d.Type ("fling left");
-				Assert.Single (d.Screen ("\\[1\\] South Campus").Split ('\n'), l => l.Contains ("Campus Home"));
+				Assert.Single (d.Screen ("\\[2\\] North Campus").Split ('\n'), l => l.Contains ("Campus Home"));
+				// Hiding South rebinds its row to North; the row's open button then opens North alone.
+				d.Type ("tap ImageEditFavorite 0");
+				d.Screen ("^      \\[1\\] North Campus");
+				var hidden = d.Last;
+				d.Type ("tap ImageOpenFavorite 1");
+				d.WaitFor ("PageLoaded: http://127.0.0.1:18090/www/tenants/north.html", from: hidden);
+				Assert.False (d.Saw ("START .*south.html", hidden));
+				d.Type ("menu menu_settings");
+				d.Type ("tap settingsFavorites");
+				d.Type ("fling left");
+				d.Screen ("\\[1\\] North Campus");
 				d.Type ("row appScreenListView 1");
-				d.WaitFor ("NotificationHub: registered .* tags \\[app_1,tenant_102\\]");
-				d.WaitFor ("PageLoaded: http://127.0.0.1:18090/www/tenants/south.html");
+				d.WaitFor ("NotificationHub: registered .* tags \\[app_1,tenant_101\\]");
+				d.WaitFor ("PageLoaded: http://127.0.0.1:18090/www/tenants/north.html");
+				d.Type ("back");
+				d.WaitFor ("Task is empty");
 			}
 		}
 

@@ -285,8 +285,9 @@ namespace GaldaLin.TouchApp.Viewer.Android
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            // Blocking on Result is done on a parallel worker thread, never on the UI thread.
-            var id = AppCore.TenantDB.DownloadIcon(t, cancellationToken).Result;
+            // Blocking is done on a parallel worker thread, never on the UI thread; GetResult
+            // throws a cancellation as it is, not wrapped in an AggregateException.
+            var id = AppCore.TenantDB.DownloadIcon(t, cancellationToken).GetAwaiter().GetResult();
             cancellationToken.ThrowIfCancellationRequested();
             // An id of 0 means no icon was stored, so there is nothing to redraw.
             if (id == 0)
@@ -314,7 +315,6 @@ namespace GaldaLin.TouchApp.Viewer.Android
         async void TenantSelect(object sender, AdapterView.ItemClickEventArgs e)
         {
             Tenant tenant = adapter[e.Position];
-            var tenantId = tenant.Id;
 
             if (tenant == null)
             {
@@ -332,6 +332,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
                     return;
                 }
             }
+            var tenantId = tenant.Id;
 
             loader.Visibility = ViewStates.Visible;
             lstTenantList.Enabled = false;
@@ -364,9 +365,9 @@ namespace GaldaLin.TouchApp.Viewer.Android
             if (tenant != null && !string.IsNullOrEmpty(tenant.Url))
                 i.PutExtra("url", tenant.Url);
 
-            // ClearTask, together with Finish, means Back from the main view does not return to
-            // this chooser.
-            i.AddFlags(ActivityFlags.ClearTask);
+            // ClearTask (with the NewTask it needs), together with Finish, means Back from the main
+            // view does not return to this chooser.
+            i.AddFlags(ActivityFlags.ClearTask | ActivityFlags.NewTask);
             StartActivity(i);
             Finish();
         }

@@ -30,6 +30,8 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
       List<Favorite> _favorites = new List<Favorite>();
       object _lock = new object();
+      // The click handler each row button has now, so a recycled row drops the one of its last bind.
+      Dictionary<View, EventHandler> _clicks = new Dictionary<View, EventHandler>();
 
       public override Favorite this[int index]
       {
@@ -117,9 +119,9 @@ namespace GaldaLin.TouchApp.Viewer.Android
             imageEdit.Focusable = false;
             imageEdit.FocusableInTouchMode = false;
             imageEdit.Clickable = true;
-            // Handlers are added each time GetView runs, so a recycled row collects one more
-            // handler per bind.
-            imageEdit.Click += (sender, e) =>
+            // Each bind replaces the handler of the row's earlier bind, so a recycled row acts
+            // only on the favorite it shows now.
+            SetClick(imageEdit, (sender, e) =>
             {
                AnimateBtn(animator, imageEdit);
 
@@ -136,10 +138,12 @@ namespace GaldaLin.TouchApp.Viewer.Android
                   favDetailIntent.PutExtra("FavoriteUrl", favorite.Url);
                   _ctx.StartActivity(favDetailIntent);
                }
-            };
+            });
 
             // Master rows cannot be hidden or edited; in the favourites list only the alias match
-            // applies, in the shared list the literal "Master" name matches too.
+            // applies, in the shared list the literal "Master" name matches too. A recycled master
+            // row gets its button back for any other row.
+            imageEdit.Visibility = ViewStates.Visible;
             if ((_isSharedApp && favorite.Name == "Master") || favorite.Name == AppCore.CurrentAppInfo.MasterAppAlias)
             {
                imageEdit.Visibility = ViewStates.Gone;
@@ -155,7 +159,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
             imageOpen.Focusable = false;
             imageOpen.FocusableInTouchMode = false;
             imageOpen.Clickable = true;
-            imageOpen.Click += async (sender, e) =>
+            SetClick(imageOpen, async (sender, e) =>
             {
                Intent i = new Intent(_ctx, typeof(MainActivity));
 
@@ -193,9 +197,9 @@ namespace GaldaLin.TouchApp.Viewer.Android
                   {
                      i.PutExtra("url", tenant.Url);
                   }
-                  // ClearTask starts the main screen on an emptied task, so back does not return
-                  // to the list.
-                  i.AddFlags(ActivityFlags.ClearTask);
+                  // ClearTask, with the NewTask it needs, starts the main screen on an emptied task,
+                  // so back does not return to the list.
+                  i.AddFlags(ActivityFlags.ClearTask | ActivityFlags.NewTask);
                   _ctx.StartActivity(i);
 
                }
@@ -206,10 +210,20 @@ namespace GaldaLin.TouchApp.Viewer.Android
                   i.PutExtra("FavId", favorite.Id);
                   _ctx.StartActivity(i);
                }
-            };
+            });
          }
 
          return convertView;
+      }
+
+      void SetClick(View view, EventHandler handler)
+      {
+         if (_clicks.TryGetValue(view, out var old))
+         {
+            view.Click -= old;
+         }
+         _clicks[view] = handler;
+         view.Click += handler;
       }
 
       public async void RegisterForTenantPush()
@@ -222,8 +236,9 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
       public void AnimateBtn(ValueAnimator animator, ImageView imageView)
       {
-         // Each call adds another Update handler to the same animator, so repeated taps stack
-         // listeners.
+         // The row's buttons share one animator, so the last tap's Update handler is removed
+         // first and only the tapped button fades.
+         animator.RemoveAllUpdateListeners();
          animator.Start();
          animator.Update += (object obj_sender, ValueAnimator.AnimatorUpdateEventArgs evt) =>
          {

@@ -324,6 +324,10 @@ namespace GaldaLin.TouchApp.Viewer.Android
         {
             base.OnStart();
 
+            // Without app info, OnCreate stopped at the blocking dialog and there is nothing to start.
+            if (AppCore.CurrentAppInfo == null)
+                return;
+
             // Track Splash View
             AppCore.Analytics.SendScreenView("Main");
 
@@ -368,6 +372,9 @@ namespace GaldaLin.TouchApp.Viewer.Android
         protected async override void OnResume()
         {
             base.OnResume();
+
+            if (AppCore.CurrentAppInfo == null)
+                return;
 
             if (connReceiver != null) {
 				// Custom post resume experimentation (sucks!)
@@ -415,7 +422,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
             RemoveCancelSource();
 
             // A fullscreen video view is dismissed when the activity stops.
-            if (chromeClient.IsCustomViewShowing) {
+            if (chromeClient?.IsCustomViewShowing == true) {
                 chromeClient.OnHideCustomView();
             }
         }
@@ -1214,7 +1221,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
                     
                     // Make sure the settings panel stays visible and we don't make this fragment not visible
                     // since it is over a white window obscuring everything
-                    SlideHtmlView(false);
+                    SlideHtmlView(true);
                     settingsLayout.Visibility = ViewStates.Visible;
                 }
                 frag.SetupForSSLError(args);
@@ -1534,7 +1541,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
             QueueHideSettings();
 			FragmentManager.BeginTransaction()
                 .Remove(frag)
-			    .SetTransition(FragmentTransit.FragmentClose).Commit();
+			    .SetTransition(FragmentTransit.FragmentClose).CommitAllowingStateLoss();
 		}
         #endregion
 

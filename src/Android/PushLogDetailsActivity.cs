@@ -174,6 +174,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
 		private void ResizeDownloadedImage (object s, DownloadDataCompletedEventArgs t)
 		{
+			((WebClient)s).Dispose ();
 			if (t == null) {
 				return;
 			}

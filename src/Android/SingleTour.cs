@@ -274,6 +274,8 @@ namespace GaldaLin.TouchApp.Viewer.Android
 						appName.StartAnimation(txtltorinAnim);
 						appName.Visibility = ViewStates.Visible;
 						appName.Text = welcome;
+						// Back on the welcome slide, the inset comes back.
+						imageSwitch.SetPadding(wt, hgt, wt, hgt);
                     }
 					else
 					{

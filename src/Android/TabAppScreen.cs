@@ -119,7 +119,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 					txtNoMessage.Visibility = adapter.Count == 0 ? ViewStates.Visible : ViewStates.Gone;
 		      }
 		     
-		       return base.OnOptionsItemSelected(item);
+		       return true;
 		  }
 
 

@@ -100,8 +100,9 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			{
 				mainIntent.PutExtra("url", tenant.Url);
 			}
-			// ClearTask replaces the whole back stack with the newly loaded tenant's MainActivity.
-			mainIntent.AddFlags (ActivityFlags.ClearTask);
+			// ClearTask, with the NewTask it needs, replaces the whole back stack with the newly
+			// loaded tenant's MainActivity.
+			mainIntent.AddFlags (ActivityFlags.ClearTask | ActivityFlags.NewTask);
 			StartActivity (mainIntent);
 		}
 

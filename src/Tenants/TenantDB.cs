@@ -132,7 +132,13 @@ namespace GaldaLin.TouchApp.Viewer
 			if (string.IsNullOrWhiteSpace (tenant.IconUrl)) {
 				return 0;
 			}
-			var path = await Download (tenant.IconUrl, cancellationToken).ConfigureAwait (false);
+			string path;
+			try {
+				path = await Download (tenant.IconUrl, cancellationToken).ConfigureAwait (false);
+			} catch (HttpRequestException e) {
+				TraceLog.Warn (TAG, "No icon for tenant {0}: {1}", tenant.Id, e.Message);
+				return 0;
+			}
 			var settings = FindSettings (tenant.Id) ?? new TenantSettings { TenantId = tenant.Id };
 			settings.IconFileLoc = path;
 			UpdateSetting (settings);

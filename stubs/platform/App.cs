@@ -321,7 +321,8 @@ namespace AndroidHost
 			Log.Info (TAG, "START " + intent);
 			var attr = intent.Component.GetCustomAttribute<ActivityAttribute> ();
 			var existing = Stack.LastOrDefault (a => a.GetType () == intent.Component && !a.IsFinishing);
-			if (intent.Flags.HasFlag (ActivityFlags.ClearTask)) {
+			// As on a device, ClearTask is ignored unless NewTask comes with it.
+			if (intent.Flags.HasFlag (ActivityFlags.ClearTask | ActivityFlags.NewTask)) {
 				foreach (var a in Stack.ToList ()) Destroy (a);
 			} else if (existing != null && (attr?.LaunchMode == LaunchMode.SingleTask || intent.Flags.HasFlag (ActivityFlags.ClearTop))) {
 				foreach (var a in Stack.Skip (Stack.IndexOf (existing) + 1).Reverse ().ToList ()) Destroy (a);

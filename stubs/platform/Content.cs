@@ -13,7 +13,7 @@ namespace Android.Content
 	public enum FileCreationMode { Private = 0 }
 
 	[Flags]
-	public enum ActivityFlags { NoUserAction = 0x40000, ClearTop = 0x4000000, ClearTask = 0x8000 }
+	public enum ActivityFlags { NoUserAction = 0x40000, ClearTop = 0x4000000, ClearTask = 0x8000, NewTask = 0x10000000 }
 
 	public class ActivityNotFoundException : Java.Lang.Throwable
 	{

@@ -324,6 +324,7 @@ namespace Android.Animation
 		public event EventHandler<AnimatorUpdateEventArgs> Update;
 		public static ValueAnimator OfInt (params int [] values) => new ValueAnimator { Values = values.Select (v => (float)v).ToArray () };
 		public ValueAnimator SetDuration (long duration) => this;
+		public void RemoveAllUpdateListeners () => Update = null;
 
 		public virtual void Start ()
 		{

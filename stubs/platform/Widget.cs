@@ -188,7 +188,8 @@ namespace Android.Widget
 		}
 	}
 
-	/// <summary>Every row is on screen: rows are bound from the adapter when first looked at after a change, then the footers.</summary>
+	/// <summary>Every row is on screen: rows are bound from the adapter when first looked at after a change, then the footers.
+	/// A rebind hands each position's old row view back to the adapter, as a scrolling list recycles them; a new adapter gets none.</summary>
 	public class ListView : AdapterView
 	{
 		public ListView (Context context) : base (context) { }
@@ -196,12 +197,14 @@ namespace Android.Widget
 		readonly List<View> _footers = new List<View> ();
 		IListAdapter _adapter;
 		bool _dirty;
+		int _rows;
 
 		public IListAdapter Adapter {
 			get => _adapter;
 			set {
 				if (_adapter is BaseAdapter old) old.Changed -= MarkDirty;
 				_adapter = value;
+				_rows = 0;
 				if (_adapter is BaseAdapter a) a.Changed += MarkDirty;
 				MarkDirty ();
 			}
@@ -217,8 +220,10 @@ namespace Android.Widget
 			get {
 				if (_dirty) {
 					_dirty = false;
+					var old = base.Children.Take (_rows).ToList ();
 					RemoveAllViews ();
-					for (int i = 0; i < (_adapter?.Count ?? 0); i++) AddView (_adapter.GetView (i, null, this));
+					_rows = _adapter?.Count ?? 0;
+					for (int i = 0; i < _rows; i++) AddView (_adapter.GetView (i, i < old.Count ? old [i] : null, this));
 					foreach (var f in _footers) AddView (f);
 				}
 				return base.Children;

@@ -130,7 +130,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 			AppInfoCache.ResetAppInfoTimeout ();
 			await UpdateAppInfo (this);
 			if (!AppCore.IsDisabled && !IsFinishing) {
-				StartActivity (new Intent (this, typeof (MainActivity)).AddFlags (ActivityFlags.ClearTask));
+				StartActivity (new Intent (this, typeof (MainActivity)).AddFlags (ActivityFlags.ClearTask | ActivityFlags.NewTask));
 			}
 		}
 	}
