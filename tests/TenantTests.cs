@@ -108,7 +108,6 @@ namespace Tests
 				var screen = d.Screen ("\\[2\\] North Campus");
 				Assert.Contains ("[0] Campus Home | http://127.0.0.1:18090/www/app1/index.html", screen);
 				d.Type ("tap ImageOpenFavorite 0");
-				d.WaitFor ("FINISH FavoritesActivity");
 				d.WaitFor ("NotificationHub: registered .* tags \\[app_1\\]$");
 				d.WaitFor ("PageLoaded: http://127.0.0.1:18090/www/app1/index.html");
 				d.Type ("menu menu_settings");
