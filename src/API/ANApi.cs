@@ -238,9 +238,9 @@ namespace GaldaLin.TouchApp.Viewer.API
 		}
 
 		/// <summary>
-		/// Always returns true, so AggregateException.Handle treats every inner exception as
-		/// handled and none is rethrown. The three known failure kinds are logged as warnings;
-		/// anything else goes through TraceLog.Unexpected with the exception itself.
+		/// Logs a failure the callers turn into null; always returns true. The three known failure
+		/// kinds are logged as warnings; anything else goes through TraceLog.Unexpected with the
+		/// exception itself.
 		/// </summary>
 		static bool HandleException (Exception e, string methodName)
 		{
