@@ -103,7 +103,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
         protected override async void OnCreate(Bundle bundle)
         {
             base.OnCreate (bundle);
-            SetContentView (2130903086);
+            SetContentView (Resource.Layout.Main);
 
             showingSplash = true;
 	        queHideSplash();
