@@ -1327,7 +1327,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
             req.AllowScanningByMediaScanner();
             req.SetNotificationVisibility(DownloadVisibility.VisibleNotifyCompleted);
 
-            DownloadManager dm = GetSystemService("download") as DownloadManager;
+            DownloadManager dm = GetSystemService(Context.DownloadService) as DownloadManager;
             dm.Enqueue(req);
             Toast.MakeText(this, "Download started", ToastLength.Short).Show();
         }

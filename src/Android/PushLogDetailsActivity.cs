@@ -382,9 +382,9 @@ namespace GaldaLin.TouchApp.Viewer.Android
 				var intent = new Intent (this, typeof(DisabledAppActivity));
 				intent.AddFlags (ActivityFlags.NoUserAction);
 				StartActivity (intent);
-				// Result 0 is Canceled, so the list doesn't get a "refresh" result from a
+				// A Canceled result means the list doesn't get a "refresh" result from a
 				// disabled-app redirect.
-				this.SetResult(0);
+				this.SetResult(Result.Canceled);
 				this.Finish ();
 				return true;
 			}

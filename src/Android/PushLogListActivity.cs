@@ -96,7 +96,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
 				var intent = new Intent (this, typeof(DisabledAppActivity));
 				intent.AddFlags (ActivityFlags.NoUserAction);
 				this.StartActivity (intent);
-				this.SetResult(0);
+				this.SetResult(Result.Canceled);
 				this.Finish ();
 				return true;
 			}
