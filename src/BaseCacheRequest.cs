@@ -99,11 +99,9 @@ namespace GaldaLin.TouchApp.Viewer
 			CacheResponse result;
 			try {
 				cancellationToken.ThrowIfCancellationRequested ();
-				//create a variable to use in lambda expression
-				var callCancellationToken = cancellationToken;
 				var webResp = await TaskUtil.RetryOnFault<WebResponse> (() => {
 
-					callCancellationToken.ThrowIfCancellationRequested ();
+					cancellationToken.ThrowIfCancellationRequested ();
 					var request = MakeRequest ();
 					return request.GetResponseAsync ();
 				}, maxAttempts: MAX_RETRIES, shouldRetry: (e) => {

@@ -117,10 +117,10 @@ namespace GaldaLin.TouchApp.Viewer.Android
             refreshPullDown = FindViewById<ImageView>(Resource.Id.refreshView);
 
             // Calculate  _pullLimits for gesture detection
-            _pullLimit = (float)Resources.DisplayMetrics.HeightPixels * 0.35f;
-            _pullHeaderLimit = (float)Resources.DisplayMetrics.HeightPixels * 0.30f;
-            _pullLimitThreshold = (float)Resources.DisplayMetrics.HeightPixels * 0.04f;
-            _pullDownTouchArea = (float)Resources.DisplayMetrics.HeightPixels * 0.2f;
+            _pullLimit = Resources.DisplayMetrics.HeightPixels * 0.35f;
+            _pullHeaderLimit = Resources.DisplayMetrics.HeightPixels * 0.30f;
+            _pullLimitThreshold = Resources.DisplayMetrics.HeightPixels * 0.04f;
+            _pullDownTouchArea = Resources.DisplayMetrics.HeightPixels * 0.2f;
             _minFlingPixels = (int)Resources.DisplayMetrics.DensityDpi * 3.5f;
                 
             // The footer's too-high limit is 20% of the screen height in dp; for example 1920 ×
@@ -536,7 +536,6 @@ namespace GaldaLin.TouchApp.Viewer.Android
         }
 
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [global::Android.Runtime.GeneratedEnum] global::Android.Content.PM.Permission[] grantResults) {
-            var grantRes = grantResults.Cast<Permission>();
             switch (requestCode) {
                 
                 case PERMISSION_REQUESTCODE_GEO:
@@ -664,7 +663,7 @@ namespace GaldaLin.TouchApp.Viewer.Android
                     if (htmlScrollOffset == null &&
                         htmlView.ScrollY == 0 &&
                         yMove < _pullDownTouchArea) {
-                        htmlScrollOffset = (float)yMove;
+                        htmlScrollOffset = yMove;
                     }
 					break;
 				case MotionEventActions.Up:

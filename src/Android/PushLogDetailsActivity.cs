@@ -199,8 +199,8 @@ namespace GaldaLin.TouchApp.Viewer.Android
 
 			// The image is capped at 55% of screen height and 90% of width. On a 1080x1920 screen
 			// that is 1056 by 972 pixels.
-			double maxHeight = (double)this.Resources.DisplayMetrics.HeightPixels * 0.55;
-			double maxWidth = (double)this.Resources.DisplayMetrics.WidthPixels * 0.9;
+			double maxHeight = this.Resources.DisplayMetrics.HeightPixels * 0.55;
+			double maxWidth = this.Resources.DisplayMetrics.WidthPixels * 0.9;
 
 			if (currHeight > maxHeight || currWidth > maxWidth) {
 				double newHeight;
