@@ -345,11 +345,11 @@ namespace GaldaLin.TouchApp.Viewer.Android
             // All tenants are unsubscribed first and the chosen one is re-enabled. After that,
             // NotifyList passed to push registration reflects only the chosen tenant.
             AppCore.TenantDB.UnsubscribeAllTenants();
-            TenantSettings type = AppCore.TenantDB.FindSettings(tenantId);
-            if (type != null && (type.Notify == false))
+            TenantSettings settings = AppCore.TenantDB.FindSettings(tenantId);
+            if (settings != null && (settings.Notify == false))
             {
-                type.Notify = true;
-                AppCore.TenantDB.UpdateSetting(type);
+                settings.Notify = true;
+                AppCore.TenantDB.UpdateSetting(settings);
             }
 
             RegisterForTenantPush();

@@ -180,11 +180,11 @@ namespace GaldaLin.TouchApp.Viewer.Android
                   TenantHelper tenantHelper = new TenantHelper(() => RegisterForTenantPush());
                   // The tenant must finish loading before navigating; on load it calls back to
                   // register for push.
-                  var settings = await tenantHelper.LoadTenant(tenant);
+                  var result = await tenantHelper.LoadTenant(tenant);
 
                   string status, message;
-                  settings.TryGetValue("Message", out message);
-                  settings.TryGetValue("Status", out status);
+                  result.TryGetValue("Message", out message);
+                  result.TryGetValue("Status", out status);
 
                   if (!string.IsNullOrEmpty(message) && !string.IsNullOrEmpty(message) && message == "Failed")
                   {
